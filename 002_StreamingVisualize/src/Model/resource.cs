@@ -1,0 +1,587 @@
+using System;
+using System.Collections.Generic;
+using StreamingVisualize.Model;
+
+namespace StreamingVisualize.Model {
+    
+    /// <summary>
+    /// Reads capture files written by VersionedWriter, passing the header's version to each
+    /// Deserialize so older layouts still load.
+    /// </summary>
+    public class VersionedReader
+    {
+        private System.IO.BinaryReader Reader;
+        private int Version;
+        private Scene scene;
+        private List<DelayedStrRef> DelayedRefs = new List<DelayedStrRef>();
+
+        public VersionedReader(System.IO.BinaryReader reader)
+        {
+            this.Reader = reader;
+        }
+
+        public VersionedReader(Scene scene, System.IO.Stream stream)
+        {
+            this.scene = scene;
+            this.Reader = new System.IO.BinaryReader(stream);
+        }
+
+        /// <summary>
+        /// Versions 6 and later are treated as compressed; the caller swaps in a decompressing
+        /// stream through SetStream.
+        /// </summary>
+        public bool IsCompressed() {
+            return this.Version > 5;
+        }
+
+        /// <summary>
+        /// Only the reader is replaced; Version, scene and pending delayed references carry over to
+        /// the new stream.
+        /// </summary>
+        public void SetStream(System.IO.Stream stream)
+        {
+            this.Reader = new System.IO.BinaryReader(stream);
+        }
+
+        public void Close()
+        {
+            this.Reader.Close();
+        }
+
+        /// <summary>
+        /// Rejects negative counts and anything above 2^29 - 1 (536870911), so a corrupt length
+        /// fails here instead of driving a huge loop.
+        /// </summary>
+        private void VerifyCount(int count)
+        {
+            if (count < 0 || count > 536870911)
+            {
+                throw new System.Exception("Count value seems invalid (" + count + ") - is the file corrupted?");
+            }
+        }
+
+        /// <summary>
+        /// Must run before any Read call, because Version starts at 0 and every versioned branch
+        /// depends on it.
+        /// </summary>
+        public bool ReadHeader()
+        {
+            // Same value as VersionedWriter.MAGIC_HEADER.
+            if (ReadInt() != 1398036058)
+            {
+                throw new System.Exception("Bad file header - is this really a StreamingVisualize(TM) file?");
+            }
+            this.Version = ReadInt();
+            // Accepts versions 1 through 42; 42 matches VersionedWriter.FILE_VERSION, so files
+            // newer than this build are refused.
+            if (this.Version < 1 || this.Version > 42)
+            {
+                throw new System.Exception("Unknown file version (" + this.Version + ") - you may need to update your StreamingVisualize(TM) client.");
+            }
+            return true;
+        }
+
+        public int ReadInt()
+        {
+            return this.Reader.ReadInt32();
+        }
+
+        /// <summary>
+        /// Returns how many bytes were actually read, which can be fewer than size near the end of
+        /// the stream.
+        /// </summary>
+        public int ReadBytes(byte[] result, int size)
+        {
+            return this.Reader.Read(result, 0, size);
+        }
+
+        public uint ReadUint()
+        {
+            return this.Reader.ReadUInt32();
+        }
+
+        public float ReadFloat()
+        {
+            return this.Reader.ReadSingle();
+        }
+
+        public short ReadShort()
+        {
+            return this.Reader.ReadInt16();
+        }
+
+        public byte ReadByte()
+        {
+            return this.Reader.ReadByte();
+        }
+
+        public bool ReadBool()
+        {
+            return this.Reader.ReadByte() != 0;
+        }
+
+        public void Read<T>(T value) where T: IVersionedSerializable
+        {
+            value.Deserialize(this, this.Version);
+        }
+
+        /// <summary>
+        /// Needs the scene constructor, since the string pool comes from scene.
+        /// </summary>
+        public string ReadStringRef()
+        {
+            int stringId = ReadInt();
+            return scene.StringPool.GetStringFromId(stringId);
+        }
+
+        /// <summary>
+        /// Clears the target before filling it, so the list holds only what was read.
+        /// </summary>
+        public void ReadList<T>(IList<T> value) where T : IVersionedSerializable, new()
+        {
+            int num = ReadInt();
+            VerifyCount(num);
+            value.Clear();
+            for (int i = 0; i < num; i++)
+            {
+                T item = new T();
+                item.Deserialize(this, Version);
+                value.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// Entries are added or overwritten by key; the dictionary is not cleared first.
+        /// </summary>
+        public void ReadIntDictionary<T>(Dictionary<int, T> value) where T: IVersionedSerializable, new() {
+            int count = ReadInt();
+            VerifyCount(count);
+            for (int i = 0; i < count; i++) {
+                int key = ReadInt();
+                T newValue = new T();
+                Read(newValue);
+                value[key] = newValue;
+            }
+        }
+
+        /// <summary>
+        /// The file's capacity may be smaller than the array but never larger; slots with no entry
+        /// keep whatever they held before.
+        /// </summary>
+        public void ReadSparseArray<T>(T[] value) where T : IVersionedSerializable, new()
+	    {
+            int capacity = ReadInt();
+            VerifyCount(capacity);
+            if (capacity > value.Length)
+            {
+                throw new System.Exception("Capacity of type " + value.GetType().FullName + " array is " + capacity + ", exceeds " + value.Length);
+            }
+		    int count = ReadInt();
+            VerifyCount(count);
+            for (int i = 0; i < count; i++)
+		    {
+			    int offset = ReadInt();
+                // Offsets are checked against the file's capacity, not the array length.
+                if (offset < 0 || offset >= capacity)
+                {
+                    throw new System.Exception("Invalid index in sparse array - " + offset + " out of " + capacity + ", at " + i);
+                }
+			    T newElement = new T();
+                newElement.Deserialize(this, Version);
+			    value[offset] = newElement;
+		    }
+	    }
+
+        public Vector ReadVector()
+        {
+            return new Vector { X = ReadFloat(), Y = ReadFloat(), Z = ReadFloat() };
+        }
+
+        public Vector16 ReadVector16()
+        {
+            return new Vector16 { iX = ReadShort(), iY = ReadShort(), iZ = ReadShort() };
+        }
+
+        public Box ReadBox()
+        {
+            return new Box { BoxMin = ReadVector(), BoxMax = ReadVector() };
+        }
+
+        public Box16 ReadBox16()
+        {
+            return new Box16 { BoxMin = ReadVector16(), BoxMax = ReadVector16() };
+        }
+
+        /// <summary>
+        /// -1 means no reference and adds nothing. Other negatives index the dummy fixup array, so
+        /// -2 maps to slot 0 and -3 to slot 1.
+        /// </summary>
+        public void AddStreamableRefNowOrLater(IList<Streamable> StrList)
+        {
+            int index = ReadInt();
+            if (index != -1)
+            {
+                if (index < 0) {
+                    StrList.Add(scene.DummyStreamableFixupArray[-2 - index]);
+                } else {
+                    Streamable streamable = scene.GetStreamableByIndex(index);
+                    if (streamable != null) {
+                        StrList.Add(streamable);
+                    } else {
+                        // If we refer to a streamable that hasn't been loaded; delay looking it up until after we've read all remaining streamables.
+                        DelayedStrRef delayed = new DelayedStrRef();
+                        delayed.Index = index;
+                        delayed.List = StrList;
+                        DelayedRefs.Add(delayed);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends in queue order, so a delayed entry ends up after items that were added directly
+        /// to the same list.
+        /// </summary>
+        public void HandleDelayedRefs()
+        {
+            foreach (DelayedStrRef delayed in DelayedRefs) {
+                delayed.List.Add(scene.GetOrCreateStreamableByIndex(delayed.Index));
+            }
+            DelayedRefs.Clear();
+        }
+
+        public Streamable ReadStreamableRef()
+        {
+            int index = ReadInt();
+            // -1 is null; other negatives map to the dummy array the same way as in
+            // AddStreamableRefNowOrLater.
+            if (index == -1) {
+                return null;
+            }
+            if (index < 0) {
+                return scene.DummyStreamableFixupArray[-2 - index];
+            }
+            // Unlike AddStreamableRefNowOrLater, this creates a missing streamable at once instead
+            // of delaying.
+            return scene.GetOrCreateStreamableByIndex(index);
+        }
+
+        public Entity ReadEntityDef()
+        {
+            int index = ReadInt();
+            // Both -1 and 0 count as no entity, so an entity with id 0 cannot be referenced.
+            if (index == -1 || index == 0) {
+                return null;
+            }
+            // Looks up the current frame only, so a missing id throws KeyNotFoundException.
+            return scene.CurrentFrame.EntityMap[index];
+        }
+
+        public void ReadPerFrameState<T>(PerFrameState<T> state) where T: class, IFrameState, ICloneable, IComparable<T>, IVersionedSerializable, new()
+        {
+            state.Deserialize(this, Version);
+        }
+
+        public Module ReadModuleRef()
+        {
+            // Module indices are stored as 16 bits, matching WriteModuleRef.
+            int index = ReadShort();
+            if (index == -1) {
+                return null;
+            }
+            return scene.GetModule(index);
+        }
+
+        public string ReadString()
+        {
+            return this.Reader.ReadString();
+        }
+
+        public string ReadAndRegisterString()
+        {
+            return scene.StringPool.GetString(this.Reader.ReadString());
+        }
+
+        public void VerifyCheckpoint()
+        {
+            if (ReadInt() != 168889505)
+            {
+                throw new System.Exception("Checkpoint verification failed - is the file corrupted?");
+            }
+        }
+
+        /// <summary>
+        /// A pending lookup: the streamable index and the list that will receive it.
+        /// </summary>
+        public class DelayedStrRef
+        {
+            public IList<Streamable> List;
+            public int Index;
+        }
+    }
+
+
+    /// <summary>
+    /// Writes the format read by VersionedReader. BytesWritten is an approximate running total and
+    /// does not always match the bytes the stream receives.
+    /// </summary>
+    public class VersionedWriter
+    {
+        /// <summary>
+        /// These values must match the constants checked in VersionedReader.
+        /// </summary>
+        public const int MAGIC_HEADER = 1398036058;
+        public const int MAGIC_CHECKPOINT = 168889505;
+        public const int FILE_VERSION = 42;
+
+        private System.IO.BinaryWriter Writer;
+        public long BytesWritten;
+        public Scene scene = null;
+
+        public VersionedWriter(System.IO.BinaryWriter writer)
+        {
+            this.Writer = writer;
+            this.BytesWritten = 0L;
+        }
+
+        public VersionedWriter(System.IO.Stream stream)
+        {
+            this.Writer = new System.IO.BinaryWriter(stream);
+            this.BytesWritten += 1L;
+        }
+
+        public void SetStream(System.IO.Stream stream)
+        {
+            if (this.Writer != null)
+            {
+                this.Writer.Flush();
+            }
+            this.Writer = new System.IO.BinaryWriter(stream);
+            this.BytesWritten += 1L;
+        }
+
+        public void Close()
+        {
+            this.Writer.Close();
+        }
+
+        public void Write(int value)
+        {
+            this.Writer.Write(value);
+            this.BytesWritten += 4L;
+        }
+
+        public void Write(byte[] bytes)
+        {
+            this.Writer.Write(bytes);
+            this.BytesWritten += bytes.Length;
+        }
+
+        public void Write(uint value)
+        {
+            this.Writer.Write(value);
+            this.BytesWritten += 4L;
+        }
+
+        public void Write(float value)
+        {
+            this.Writer.Write(value);
+            this.BytesWritten += 4L;
+        }
+
+        public void Write(short value)
+        {
+            this.Writer.Write(value);
+            this.BytesWritten += 2L;
+        }
+
+        public void Write(byte value)
+        {
+            this.Writer.Write(value);
+            this.BytesWritten += 1L;
+        }
+
+        public void Write(bool value)
+        {
+            this.Writer.Write(value ? ((byte)1) : ((byte)0));
+            this.BytesWritten += 1L;
+        }
+
+        public void WriteStringRef(string text)
+        {
+            Write(scene.StringPool.GetStringId(text));
+        }
+
+        public void Write(IVersionedSerializable value)
+        {
+            value.Serialize(this);
+        }
+
+        /// <summary>
+        /// The count goes straight to the underlying writer, so those 4 bytes are not added to
+        /// BytesWritten.
+        /// </summary>
+        public void Write<T>(IList<T> value) where T : IVersionedSerializable
+        {
+            this.Writer.Write(value.Count);
+            for (int i = 0; i < value.Count; i++)
+            {
+                value[i].Serialize(this);
+            }
+        }
+
+        public void Write<T>(Dictionary<int, T> value) where T: IVersionedSerializable
+        {
+            this.Writer.Write(value.Count);
+            foreach (KeyValuePair<int, T> pair in value) {
+                this.Writer.Write(pair.Key);
+                Write(pair.Value);
+                this.BytesWritten += 4L;
+            }
+        }
+
+        public void Write<T>(PerFrameState<T> state) where T: class, IFrameState, ICloneable, IComparable<T>, IVersionedSerializable, new()
+        {
+            state.Serialize(this);
+        }
+
+        /// <summary>
+        /// Keys are not written, so this output cannot be read back with ReadIntDictionary.
+        /// </summary>
+        public void WriteValuesOnly<U, T>(Dictionary<U, T> value) where T: IVersionedSerializable
+        {
+            this.Writer.Write(value.Count);
+            this.BytesWritten += 4L;
+            foreach(KeyValuePair<U, T> pair in value) {
+                this.Write(pair.Value);
+            }
+        }
+
+        public void WriteRef(IReferenced value)
+        {
+            this.Writer.Write(value.GetIndex());
+            this.BytesWritten += 4L;
+        }
+
+        /// <summary>
+        /// Writes the array length as the capacity, then the count of non-null slots, then each
+        /// offset followed by its element. For [a, null, b] that gives 3, 2, 0, a, 2, b.
+        /// </summary>
+        public void WriteSparseArray(IVersionedSerializable[] value)
+	    {
+            this.Writer.Write(value.Length);
+            this.BytesWritten += 4L;
+		    int count = 0;
+            for (int i = 0; i < value.Length; i++)
+		    {
+			    if (value[i] != null) {
+                    count++;
+                }
+            }
+		    this.Writer.Write(count);
+            this.BytesWritten += 4L;
+            for (int j = 0; j < value.Length; j++)
+		    {
+			    if (value[j] != null) {
+				    this.Writer.Write(j);
+                    this.BytesWritten += 4L;
+				    value[j].Serialize(this);
+			    }
+		    }
+	    }
+
+        /// <summary>
+        /// Writes the streamable's own Index. Negative dummy indices are decoded only on the read
+        /// side.
+        /// </summary>
+        public void WriteStreamableRef(Streamable streamable)
+        {
+            if (streamable == null) {
+                this.Writer.Write(-1);
+            } else {
+                this.Writer.Write(streamable.Index);
+            }
+            this.BytesWritten += 4L;
+        }
+
+        public void WriteEntityRef(Entity entity)
+        {
+            if (entity == null) {
+                this.Writer.Write(-1);
+            } else {
+                this.Writer.Write(entity.EntityId);
+            }
+            this.BytesWritten += 4L;
+        }
+
+        public void WriteModuleRef(Module module)
+        {
+            if (module == null) {
+                this.Writer.Write((short)(-1));
+            } else {
+                this.Writer.Write((short)module.Index);
+            }
+            this.BytesWritten += 2L;
+        }
+
+        /// <summary>
+        /// BinaryWriter writes a length prefix and then the UTF-8 bytes, so the 8 added here is
+        /// only an estimate.
+        /// </summary>
+        public void Write(string value)
+        {
+            this.Writer.Write(value);
+            this.BytesWritten += 4L;
+            this.BytesWritten += 4L;
+        }
+
+        /// <summary>
+        /// The three float writes already count 12 bytes, so the extra 12 here counts the vector
+        /// twice.
+        /// </summary>
+        public void Write(Vector value)
+        {
+            Write(value.X);
+            Write(value.Y);
+            Write(value.Z);
+            this.BytesWritten += 12L;
+        }
+
+        public void Write(Vector16 value)
+        {
+            Write(value.iX);
+            Write(value.iY);
+            Write(value.iZ);
+            this.BytesWritten += 6L;
+        }
+
+        public void Write(Box value)
+        {
+            Write(value.BoxMin);
+            Write(value.BoxMax);
+        }
+
+        public void Write(Box16 value)
+        {
+            Write(value.BoxMin);
+            Write(value.BoxMax);
+        }
+
+        /// <summary>
+        /// Must be the first write, so the reader's ReadHeader finds the magic value and version at
+        /// offset 0.
+        /// </summary>
+        public void WriteHeader()
+        {
+            this.Writer.Write(MAGIC_HEADER);
+            this.Writer.Write(FILE_VERSION);
+            this.BytesWritten += 8L;
+        }
+
+        public void WriteCheckpoint()
+        {
+            this.Writer.Write(MAGIC_CHECKPOINT);
+            this.BytesWritten += 4L;
+        }
+    }
+}
