@@ -480,7 +480,7 @@ namespace StreamingVisualize.Model
                         // both times must be recorded with the same value.
                         for (int j = 0; j < historySize; j++)
                         {
-                            if (RscEventHistory[j].Action == RscEvent.ActionType.RequestGranted && RscEventHistory[j].ProcessTime == nextTime)
+                            if (RscEventHistory[j].Action == RscEvent.ActionType.REQUEST && RscEventHistory[j].ProcessTime == nextTime)
                             {
                                 previousLoadTime = RscEventHistory[j].LoadTime;
                                 break;
@@ -693,7 +693,7 @@ namespace StreamingVisualize.Model
                                     RscEvent evt2 = streamable.Events[j2];
                                     // Dependency-driven grants are skipped so that the load
                                     // context names the request that actually caused the load.
-                                    if (evt2.Action == RscEvent.ActionType.RequestGranted && !evt2.Context.StartsWith("DEPENDENCY"))
+                                    if (evt2.Action == RscEvent.ActionType.REQUEST && !evt2.Context.StartsWith("DEPENDENCY"))
                                     {
                                         churn.LoadContext = evt2.Context;
                                         break;
@@ -751,7 +751,7 @@ namespace StreamingVisualize.Model
 
                                             Streamable.Status status = streamEvent.GetStatusChange();
 
-                                            if (status == Streamable.Status.UNREGISTERED || status == Streamable.Status.UNLOADED)
+                                            if (status == Streamable.Status.UNREGISTERED || status == Streamable.Status.NOTLOADED)
                                             {
                                                 dependentFrame = -1;
                                                 break;
@@ -765,7 +765,7 @@ namespace StreamingVisualize.Model
                                     for (int i = j - 1; i >= 0; --i)
                                     {
                                         RscEvent stuff = streamable.Events[i];
-                                        if (stuff.Action == RscEvent.ActionType.RequestGranted)
+                                        if (stuff.Action == RscEvent.ActionType.REQUEST)
                                         {
                                             context = stuff.Context;
                                             break;
@@ -787,7 +787,7 @@ namespace StreamingVisualize.Model
                             // reports this as its UnloadContext.
                             lastUnloadContext = evt.Context;
                         }
-                        else if (changeType == Streamable.Status.UNLOADED)
+                        else if (changeType == Streamable.Status.NOTLOADED)
                         {
                             // Only an unload from LOADED or LOADING counts. Unloads from other
                             // states neither arm the double-load check nor close a churn.
@@ -816,7 +816,7 @@ namespace StreamingVisualize.Model
                                         for (int j2 = j - 1; j2 >= 0; j2--)
                                         {
                                             RscEvent evt2 = streamable.Events[j2];
-                                            if (evt2.Action == RscEvent.ActionType.RequestGranted)
+                                            if (evt2.Action == RscEvent.ActionType.REQUEST)
                                             {
                                                 churn.LoadContext = evt2.Context;
                                                 break;

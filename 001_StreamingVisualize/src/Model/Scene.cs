@@ -19,8 +19,8 @@ namespace StreamingVisualize.Model
         public Dictionary<int, int> StrIndexToIndex = new Dictionary<int, int>();
         public MainController controller { get; set; }
         public int CurrentFrameNumber = 0;
-        public int SelectedFirstFrame = -1;
-        public int SelectedLastFrame = -1;
+        public int SelectedFirstFrame = 0;
+        public int SelectedLastFrame = 0;
         private int nextDummyStreamableIndex = -2;
         public int MaxFrame { get { return frames.Count; } }
         private int NextStreamableIndex = 0;
@@ -460,7 +460,7 @@ namespace StreamingVisualize.Model
                 // new history state.
                 foreach (Entity e in streamable.Entities)
                 {
-                    if (e.NewHistory.PresentState.LoadedState == Streamable.Status.UNLOADED)
+                    if (e.NewHistory.PresentState.LoadedState == Streamable.Status.NOTLOADED)
                     {
                         e.NewHistory.PresentState.LoadedState = Streamable.Status.LOADREQUESTED;
                     }
@@ -538,7 +538,7 @@ namespace StreamingVisualize.Model
             evt.Context = "";
             switch (newStatus)
             {
-                case (int)Streamable.Status.UNLOADED:
+                case (int)Streamable.Status.NOTLOADED:
                     evt.Action = RscEvent.ActionType.Unloaded;
                     break;
                 case (int)Streamable.Status.LOADED:
@@ -826,7 +826,7 @@ namespace StreamingVisualize.Model
             deventry.Time = time;
             deventry.Frame = PresentFrameNumber;
             deventry.Handle = handle;
-            deventry.Action = starting ? DeviceEvent.ActionType.DECOMPRESS_START : DeviceEvent.ActionType.DECOMPRESS_END;
+            deventry.Action = starting ? DeviceEvent.ActionType.DECOMPRESS : DeviceEvent.ActionType.DECOMPRESSEND;
             device.DeviceEvents.Add(deventry);
         }
         public void AddCancelRequest(float time, int strIndex)
@@ -995,7 +995,7 @@ namespace StreamingVisualize.Model
                 state.GUID = guid;
                 state.LodDistance = lodDistance;
                 state.ParentLodEntityId = parentLodEntityId;
-                state.LoadedState = streamable != null ? streamable.History.PresentState.Status : Streamable.Status.UNLOADED;
+                state.LoadedState = streamable != null ? streamable.History.PresentState.Status : Streamable.Status.NOTLOADED;
                 entity.NewHistory.ValidateDupe();
             }
 
@@ -1065,7 +1065,7 @@ namespace StreamingVisualize.Model
                 }
             }
 
-            Streamable.Status streamableStatus = streamable != null ? streamable.History.PresentState.Status : Streamable.Status.UNLOADED;
+            Streamable.Status streamableStatus = streamable != null ? streamable.History.PresentState.Status : Streamable.Status.NOTLOADED;
             Entity.NewState prevNewState = entity.NewHistory.PresentState;
             // A new NewState is written only when the streamable, LOD type, entity type or load
             // state changes. A change to flags, LOD distance or LOD parent on its own is not
@@ -1087,7 +1087,8 @@ namespace StreamingVisualize.Model
 
 
             // Re-associate streamable with entity, if the object has changed
-            streamable.IdentityHistory.PresentState.LodTypeId = lodType;
+            if (streamable != null)
+                streamable.IdentityHistory.PresentState.LodTypeId = lodType;
             Streamable oldStreamable = entity.NewHistory.PresentState.Streamable;
             // Back-links are moved so that streamable.Entities lists only the entities currently
             // pointing at it.
@@ -1097,8 +1098,11 @@ namespace StreamingVisualize.Model
                 {
                     oldStreamable.Entities.Remove(entity);
                 }
-                newState.LoadedState = streamable.History.PresentState.Status;
-                streamable.Entities.Add(entity);
+                if (streamable != null)
+                {
+                    newState.LoadedState = streamable.History.PresentState.Status;
+                    streamable.Entities.Add(entity);
+                }
             }
             newState.Streamable = streamable;
             newState.LoadedState = streamableStatus;
@@ -1143,7 +1147,7 @@ namespace StreamingVisualize.Model
             Entity entity;
             if (CurrentFrame.EntityMap.TryGetValue(entityId, out entity))
             {
-                Entity.NewState.LodStates lodState = parentLodMissing ? Entity.NewState.LodStates.LOD_MISSING_PARENT : Entity.NewState.LodStates.LOD_LOW;
+                Entity.NewState.LodStates lodState = parentLodMissing ? Entity.NewState.LodStates.LOD_MISSING : Entity.NewState.LodStates.LOD_LOW;
                 if (entity.NewHistory.PresentState.LodState != lodState)
                 {
                     Entity.NewState newState = (Entity.NewState)entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
@@ -1744,7 +1748,7 @@ namespace StreamingVisualize.Model
             {
                 if (GetFrame(i).HasMarker)
                 {
-                    AddMarker(i);
+                    Markers.Add(i);
                 }
             }
 

@@ -259,7 +259,7 @@ namespace StreamingVisualize.Model
             for (int i = Events.Count - 1; i >= 0; --i)
             {
                 RscEvent evt = Events[i];
-                if (evt.Action == RscEvent.ActionType.Request)
+                if (evt.Action == RscEvent.ActionType.REQUEST)
                     return evt;
             }
             return null;
@@ -384,7 +384,7 @@ namespace StreamingVisualize.Model
                         inSeq = false;
                         prev = -1;
                         break;
-                    case RscEvent.ActionType.Request:
+                    case RscEvent.ActionType.REQUEST:
                         if (!inSeq)
                             prev = frame;
                         inSeq = true;

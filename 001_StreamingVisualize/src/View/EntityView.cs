@@ -7,7 +7,6 @@ using StreamingVisualize.Controller;
 using StreamingVisualize.Model;
 using System.Linq;
 using StreamingVisualize.View.Components;
-using StreamingVisualize.View.Components.BackgroundMap;
 using System.Threading;
 
 namespace StreamingVisualize.View
@@ -20,7 +19,7 @@ namespace StreamingVisualize.View
         int FrameNumber;
         bool ChangingSelection;
 
-        MapOption BackgroundBitmap;
+        BackgroundMap.MapOption BackgroundBitmap;
 
         // Context menu
 
@@ -944,7 +943,7 @@ namespace StreamingVisualize.View
             Y = (position.BoxMin.Y + position.BoxMax.Y) * 0.5f;
         }
 
-        private void DrawBackgroundMap(Graphics g, MapOption backgroundBitmap)
+        private void DrawBackgroundMap(Graphics g, BackgroundMap.MapOption backgroundBitmap)
         {
             if (backgroundBitmap != null && backgroundBitmap.Bitmap != null)
             {
@@ -1698,7 +1697,7 @@ namespace StreamingVisualize.View
 
         }
 
-        private void OnChangeMap(MapOption map)
+        private void OnChangeMap(BackgroundMap.MapOption map)
         {
             BackgroundBitmap = map;
             Refresh();

@@ -467,7 +467,7 @@ namespace StreamingVisualize.Model {
         /// Writes the array length as the capacity, then the count of non-null slots, then each
         /// offset followed by its element. For [a, null, b] that gives 3, 2, 0, a, 2, b.
         /// </summary>
-        public void WriteSparseArray(IVersionedSerializable[] value)
+        public void WriteSparseArray<T>(T[] value) where T : IVersionedSerializable
 	    {
             this.Writer.Write(value.Length);
             this.BytesWritten += 4L;
