@@ -485,8 +485,8 @@ namespace StreamingVisualize.Controller
 
         private List<IViewEvent> Events = new List<IViewEvent>();
         /// <summary>
-        /// Index of the last applied event. -1 means there is nothing to undo. Events after it form
-        /// the redo branch.
+        /// Index of the last applied event. Undo goes back to the event before it, so 0 or -1 means
+        /// there is nothing to undo. Events after it form the redo branch.
         /// </summary>
         private int UndoPosition = -1;
         
@@ -514,9 +514,9 @@ namespace StreamingVisualize.Controller
 
         public void Undo(MainController Controller)
         {
-            if (UndoPosition >= 0)
+            if (UndoPosition > 0)
             {
-                Events[UndoPosition--].Execute(Controller);
+                Events[--UndoPosition].Execute(Controller);
             }
         }
 

@@ -784,6 +784,7 @@ namespace StreamingVisualize.Model
                     StreamableLookup[filename] = streamable;
                 }
                 DummyStreamableFixupArray.Add(streamable);
+                DummyStreamables[filename] = streamable;
                 lock (AllStreamables)
                 {
                     AllStreamables.Add(streamable);
@@ -1257,6 +1258,7 @@ namespace StreamingVisualize.Model
             MapDataFromId[mapDataId] = mapData;
             mapData.PhysicsBox = physicsBox;
             mapData.StreamingBox = streamingBox;
+            mapData.ParentStrIndex = parentStrIndex;
             Streamable str = GetStreamable(strIndex);
             if (MapDataModuleIndex == 0 && str != null && str.Module != DummyStreamableModule)
             {
@@ -1621,8 +1623,8 @@ namespace StreamingVisualize.Model
             this.RemoteAddr = reader.ReadString();
             if (version >= 30)
             {
-                this.AssetType = reader.ReadString();
                 this.Version = reader.ReadString();
+                this.AssetType = reader.ReadString();
             }
             if (version >= 26)
             {

@@ -476,7 +476,7 @@ namespace StreamingVisualize.Model
             int stateIndex = History.GetStateIndexAt(frame);
             if (stateIndex > 0)
             {
-                History.DeleteAllBeforeIndex(frame);
+                History.DeleteAllBeforeIndex(stateIndex);
             }
             for (int i = 0; i < Events.Count; ++i)
             {
