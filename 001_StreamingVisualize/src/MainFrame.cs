@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using StreamingVisualize.Controller;
+using StreamingVisualize.Model;
 using StreamingVisualize.View;
 
 namespace StreamingVisualize
@@ -14,6 +18,7 @@ namespace StreamingVisualize
     public class MainFrame : Form
     {
         private Label StatusLabel = new Label();
+        private TcpListener Listener;
 
         public MainFrame(string[] args)
         {
@@ -32,10 +37,69 @@ namespace StreamingVisualize
             StatusLabel.Text = "Open a capture from the File menu.";
             Controls.Add(StatusLabel);
 
+            Listen(Properties.Settings.Default.ListenPort);
+
             if (args.Length > 0)
             {
                 string filename = args[0];
                 Shown += (sender, e) => OpenCapture(filename);
+            }
+        }
+
+        /// <summary>
+        /// Waits for games on port, on all interfaces. Each connection gets its own window.
+        /// </summary>
+        public void Listen(int port)
+        {
+            try
+            {
+                TcpListener listener = new TcpListener(IPAddress.Any, port);
+                listener.Start();
+                Listener = listener;
+                Thread thread = new Thread(() => AcceptConnections(listener));
+                thread.Name = "Listener";
+                thread.IsBackground = true;
+                thread.Start();
+                StatusLabel.Text = "Waiting for a game on port " + port + ". Open a capture from the File menu.";
+            }
+            catch (SocketException e)
+            {
+                Console.WriteLine("Cannot listen on port " + port + ": " + e.Message);
+                StatusLabel.Text = "Cannot listen on port " + port + ": " + e.Message;
+            }
+        }
+
+        private void AcceptConnections(TcpListener listener)
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    BeginInvoke((Action)(() => OpenConnection(client)));
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Listener stopped: " + e.Message);
+            }
+        }
+
+        private void OpenConnection(TcpClient client)
+        {
+            Scene scene = new Scene();
+            try
+            {
+                FlexibleClient window = new FlexibleClient(scene, "Live " + client.Client.RemoteEndPoint);
+                window.Show();
+                new LiveConnection(client, window.Controller).Start();
+            }
+            catch (Exception e)
+            {
+                // Called through BeginInvoke, where an exception would not reach ThreadException.
+                scene.Playback.Terminate();
+                client.Close();
+                ThreadException(this, new ThreadExceptionEventArgs(e));
             }
         }
 
@@ -89,6 +153,8 @@ namespace StreamingVisualize
             {
                 form.Close();
             }
+            if (Listener != null)
+                Listener.Stop();
             base.OnFormClosed(e);
         }
     }

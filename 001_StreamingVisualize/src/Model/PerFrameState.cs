@@ -6,13 +6,20 @@ namespace StreamingVisualize.Model
     /// <summary>
     /// The history of one value: one state for each frame in which it changed, ordered by frame.
     /// PresentState is the newest state (the frame being recorded), CurrentState the state at the
-    /// frame being viewed.
+    /// frame being viewed. A new history holds one default state at frame 0, so PresentState is
+    /// never null.
     /// </summary>
     public class PerFrameState<T> where T : class, IFrameState, ICloneable, IComparable<T>, IVersionedSerializable, new()
     {
         private List<T> States = new List<T>();
 
         public T CurrentState { get; set; }
+
+        public PerFrameState()
+        {
+            CurrentState = new T();
+            States.Add(CurrentState);
+        }
 
         public T PresentState
         {
