@@ -1480,7 +1480,7 @@ namespace StreamingVisualize.View
         {
             // BeginInvoke queues the repaint on the UI thread, so this may be called from other
             // threads. It needs the control's handle to exist.
-            this.BeginInvoke(new Action(() => { Refresh(); }));
+            if (IsHandleCreated) this.BeginInvoke(new Action(() => { Refresh(); }));
         }
 
         void EntityView_MouseDown(object sender, MouseEventArgs e)

@@ -241,15 +241,15 @@ namespace StreamingVisualize.View.Components
             ViewInstance timeline = new ViewInstance();
             timeline.ViewType = 1;
             ViewInstance threadView = new ViewInstance();
-            threadView.ViewType = 6;
+            threadView.ViewType = 2;
 
             ViewInstance searchResult = new ViewInstance();
-            searchResult.ViewType = 7;
+            searchResult.ViewType = 1;
             ViewInstance searchView = new ViewInstance();
-            searchView.ViewType = 4;
+            searchView.ViewType = 2;
 
             ViewInstance eventList = new ViewInstance();
-            eventList.ViewType = 5;
+            eventList.ViewType = 0;
 
             Root.AddChild(components);
             Root.AddChild(vSplitter);
