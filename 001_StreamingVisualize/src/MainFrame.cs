@@ -120,9 +120,7 @@ namespace StreamingVisualize
         {
             try
             {
-                FlexibleClient client = FlexibleClient.OpenCapture(filename);
-                client.Show();
-                return client;
+                return FlexibleClient.OpenCapture(filename);
             }
             catch (Exception e)
             {

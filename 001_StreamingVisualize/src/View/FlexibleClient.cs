@@ -287,12 +287,23 @@ namespace StreamingVisualize.View
         }
 
         /// <summary>
-        /// Opens the window on a loaded scene and sets its views to frame 0.
+        /// Shows the window of a loaded scene and sets its views to frame 0.
         /// </summary>
         public static FlexibleClient OpenCapture(string filename)
         {
             Scene scene = LoadCapture(filename);
-            FlexibleClient client = new FlexibleClient(scene, Path.GetFileName(filename));
+            FlexibleClient client;
+            try
+            {
+                client = new FlexibleClient(scene, Path.GetFileName(filename));
+            }
+            catch (Exception)
+            {
+                scene.Playback.Terminate();
+                throw;
+            }
+            // The views repaint through their window, so it is shown before they are told.
+            client.Show();
             scene.RegisterAllDevices();
             foreach (KeyValuePair<int, EntityType> pair in scene.EntityTypes)
             {
