@@ -15,10 +15,12 @@ namespace StreamingVisualize.Tests
         [Fact]
         public void GetStateForWritingReusesTheFrameAndClonesForANewOne()
         {
-            Streamable.State first = History.GetStateForWriting(3, null);
+            // A new history starts with one state at frame 0.
+            Streamable.State first = History.GetStateForWriting(0, null);
             first.Status = Streamable.Status.LOADED;
 
-            Assert.Same(first, History.GetStateForWriting(3, null));
+            Assert.Same(first, History.PresentState);
+            Assert.Same(first, History.GetStateForWriting(0, null));
 
             Streamable.State next = History.GetStateForWriting(7, null);
             Assert.NotSame(first, next);
@@ -47,11 +49,12 @@ namespace StreamingVisualize.Tests
             Write(5, Streamable.Status.LOADED);
             Write(9, Streamable.Status.NOTLOADED);
 
-            Assert.Equal(-1, History.GetStateIndexAt(1));
-            Assert.Null(History.GetStateAt(1));
-            Assert.Equal(0, History.GetStateIndexAt(2));
+            Assert.Equal(-1, History.GetStateIndexAt(-1));
+            Assert.Null(History.GetStateAt(-1));
+            Assert.Equal(0, History.GetStateIndexAt(1));
+            Assert.Equal(1, History.GetStateIndexAt(2));
             Assert.Equal(Streamable.Status.LOADED, History.GetStateAt(8).Status);
-            Assert.Equal(2, History.GetStateIndexAt(100));
+            Assert.Equal(3, History.GetStateIndexAt(100));
         }
     }
 }
