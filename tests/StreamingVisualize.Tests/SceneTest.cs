@@ -6,6 +6,9 @@ using StreamingVisualize.Model;
 using StreamingVisualize.View;
 using Xunit;
 
+// The windows share one layout file and the forms of one message loop, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace StreamingVisualize.Tests
 {
     /// <summary>
