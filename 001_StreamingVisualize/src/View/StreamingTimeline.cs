@@ -833,8 +833,6 @@ namespace StreamingVisualize.View
 				int initialFrame = GetFrameAtTime( intitialSecond );
 				if( initialFrame != -1 )
 				{
-					if( initialFrame > 0 )
-						initialFrame--;
 					Controller.SetToFrame( initialFrame, true );
 				}
 			}
