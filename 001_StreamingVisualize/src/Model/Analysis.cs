@@ -537,7 +537,7 @@ namespace StreamingVisualize.Model
                 int entityStateIndex = entity.NewHistory.GetStateIndexAt(FirstFrame);
                 if (entityStateIndex != -1)
                 {
-                    Entity.NewState entityState = entity.NewHistory.GetStateAt(entityStateIndex);
+                    Entity.NewState entityState = entity.NewHistory.GetStateByIndex(entityStateIndex);
                     Streamable currentStreamable = entityState.Streamable;
                     StreamableEntityInfo info = null;
                     if (currentStreamable != null && !StreamableEntityInfos.TryGetValue(currentStreamable, out info))
@@ -554,7 +554,7 @@ namespace StreamingVisualize.Model
                     int state_loaded_frame = Math.Max(entityState.Frame, FirstFrame);
                     while (++entityStateIndex < states)
                     {
-                        Entity.NewState history_state = entity.NewHistory.GetStateAt(entityStateIndex);
+                        Entity.NewState history_state = entity.NewHistory.GetStateByIndex(entityStateIndex);
 
                         if (entityState.IsVisible(Scene) && info != null)
                         {

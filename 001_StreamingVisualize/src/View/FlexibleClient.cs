@@ -180,6 +180,7 @@ namespace StreamingVisualize.View
             box.Dock = DockStyle.Fill;
             box.Text = text.Replace("\n", Environment.NewLine);
             window.Controls.Add(box);
+            window.Shown += (sender, e) => box.Select(0, 0);
             window.Show(this);
         }
 
