@@ -45,6 +45,29 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
+        public void AnalyzeAllTestsCountsNoUnusedArchetypeForAVisibleEntity()
+        {
+            // Placed at frame 3, visible from frame 4, loaded at frame 5; the test runs 4 to 8.
+            Scene.RegisterModule(0, "models");
+            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
+            NextFrames(3);
+            Scene.AddEntity(EntityId, Scene.GetStreamable(Rock), Vector16.Zero, new Vector16(2f, 2f, 2f), 0, null, 0, 0, 0, Vector16.Zero, 1f, 10f, -1);
+            NextFrames(1);
+            Scene.UpdateVisFlags(EntityId, Scene.VisFlagsDef.GbufFlag, 0);
+            Scene.AddMarker(1024);
+            NextFrames(1);
+            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
+            Scene.AddStatusChange(Rock, (int)Streamable.Status.LOADED);
+            NextFrames(3);
+            Scene.AddMarker(2048);
+            NextFrames(1);
+
+            string report = Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount));
+
+            Assert.Contains("Total Unused Archetypes\t0\t", report);
+        }
+
+        [Fact]
         public void AnalyzeAllTestsWithoutMarkersFindsNone()
         {
             NextFrames(3);
