@@ -863,7 +863,8 @@ namespace StreamingVisualize.View
 			int evId = -1;
 
 			// Uses device 0 only. It finds the first marker at or after Offset, or the last marker
-			// when none is later, then steps by stride to the next marker.
+			// when none is later, then steps by stride to the next marker. A marker found on the
+			// side stride points to is itself that next marker, so the step starts beside it.
 			for( int i = 0; i < maxEvents; i++ )
 			{
 				DeviceEvent ev = device.DeviceEvents[i];
@@ -877,6 +878,9 @@ namespace StreamingVisualize.View
 
 			if( evId == -1 )
 				return;
+
+			if( ( device.DeviceEvents[evId].Time - Offset ) * stride > 0 )
+				evId -= stride;
 
 			// Go one step forwards or backwards
 			int end = stride > 0 ? maxEvents - 1 : 0;
@@ -896,9 +900,9 @@ namespace StreamingVisualize.View
 
 		protected override bool IsInputKey( Keys keyData )
 		{
-			// Without this, Left and Right are handled as dialog navigation keys and never reach
-			// KeyDown.
-			switch( keyData )
+			// Without this, Left and Right, with or without Ctrl, are handled as dialog navigation
+			// keys and never reach KeyDown.
+			switch( keyData & Keys.KeyCode )
 			{
 				case Keys.Left:
 				case Keys.Right:
