@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using StreamingVisualize.Model;
 
 namespace StreamingVisualize.Controller
@@ -184,8 +183,6 @@ namespace StreamingVisualize.Controller
                 return ReadInt(fields, ref field);
             if (type == typeof(long))
                 return long.Parse(fields[field++], CultureInfo.InvariantCulture);
-            if (type == typeof(short))
-                return ReadShort(fields, ref field);
             if (type == typeof(float))
                 return ReadFloat(fields, ref field);
             if (type == typeof(bool))

@@ -7,7 +7,7 @@ namespace StreamingVisualize.Model
     /// </summary>
     public class EntityType : IVersionedSerializable
     {
-        private int Color;
+        private int ArgbColor;
 
         public string Name { get; set; }
         public bool Visible { get; set; }
@@ -25,16 +25,16 @@ namespace StreamingVisualize.Model
         /// </summary>
         public void SetColor(int color)
         {
-            this.Color = color;
-            System.Drawing.Color rgb = System.Drawing.Color.FromArgb(color);
-            LoadedPen = new Pen(System.Drawing.Color.FromArgb(255, rgb));
-            UnloadedPen = new Pen(System.Drawing.Color.FromArgb(96, rgb));
+            this.ArgbColor = color;
+            Color rgb = Color.FromArgb(color);
+            LoadedPen = new Pen(Color.FromArgb(255, rgb));
+            UnloadedPen = new Pen(Color.FromArgb(96, rgb));
         }
 
         public void Serialize(VersionedWriter writer)
         {
             writer.Write(Name);
-            writer.Write(Color);
+            writer.Write(ArgbColor);
             writer.Write(Visible);
         }
 
