@@ -68,6 +68,44 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
+        public void AnalyzeAllTestsReportsATestStartingRightAfterTheLastOne()
+        {
+            NextFrames(2);
+            Scene.AddMarker(1024);
+            NextFrames(3);
+            Scene.AddMarker(2048);
+            NextFrames(1);
+            Scene.AddMarker(1024);
+            NextFrames(4);
+            Scene.AddMarker(2048);
+            NextFrames(1);
+
+            string report = Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount));
+
+            Assert.Contains("2 - 5", report);
+            Assert.Contains("6 - 10", report);
+        }
+
+        [Fact]
+        public void AnalyzeAllTestsTakesAReadThatIsTheDevicesLastEvent()
+        {
+            Scene.RegisterModule(0, "models");
+            Scene.RegisterDevice(0, "disc");
+            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
+            NextFrames(2);
+            Scene.AddMarker(1024);
+            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
+            Scene.AddIssueRequest(1f, Rock, 0, 1, 100, 0);
+            NextFrames(1);
+            Scene.AddProcessRequest(1.5f, 0, 1);
+            NextFrames(1);
+            Scene.AddMarker(2048);
+            NextFrames(1);
+
+            Assert.Contains("2 - 4", Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount)));
+        }
+
+        [Fact]
         public void AnalyzeAllTestsWithoutMarkersFindsNone()
         {
             NextFrames(3);

@@ -511,7 +511,7 @@ namespace StreamingVisualize.Model
 
                         StreamTimePerModule[streamable.Module.Index, 0] += streamTime;
                         StreamTimePerModule[streamable.Module.Index, deviceIndex + 1] += streamTime;
-                        int lodTypeId = streamable.IdentityHistory.GetStateAt(device.DeviceEvents[eventIndex].Frame).LodTypeId;
+                        int lodTypeId = streamable.IdentityHistory.GetStateAt(device.DeviceEvents[eventIndex - 1].Frame).LodTypeId;
                         // The -1 LOD type id means "no LOD type", and such streams are left out of
                         // the per-LOD totals.
                         if (lodTypeId != -1)

@@ -2196,7 +2196,7 @@ namespace StreamingVisualize.Model
                                 thisTestSourceData.Clear();
                             }
                             // End of this test matters only.
-                            i = j + 1;
+                            i = j;
                             break;
                         }
                     }
