@@ -35,6 +35,27 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
+        public void DeletePriorHistoryLeavesEarlierFramesWithTheEntityNotPresent()
+        {
+            // The entity appears at frame 3; the history before frame 4 is deleted.
+            Scene.RegisterModule(0, "models");
+            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
+            NextFrames(3);
+            Scene.AddEntity(EntityId, Scene.GetStreamable(Rock), Vector16.Zero, new Vector16(2f, 2f, 2f), 0, null, 0, 0, 0, Vector16.Zero, 1f, 10f, -1);
+            NextFrames(4);
+            Controller.SetToFrame(4, true);
+
+            Scene.DeletePriorHistory(4);
+            Controller.SetToFrame(2, true);
+
+            Entity entity = EntityOf(Scene);
+            Assert.True(entity.CurrentState.IsDeleted());
+            Assert.Equal(short.MinValue, entity.PositionHistory.CurrentState.BoxMin.iX);
+            Controller.SetToFrame(4, true);
+            Assert.Same(Scene.GetStreamable(Rock), entity.Streamable);
+        }
+
+        [Fact]
         public void AnalyzeAllTestsReportsAMarkedTest()
         {
             Record();

@@ -249,7 +249,8 @@ namespace StreamingVisualize.Model
 
         /// <summary>
         /// Drops the states before the one in effect at frame, along with the older history of the
-        /// entity's streamable.
+        /// entity's streamable. The history still starts with a deleted state at frame 0 (made of
+        /// the state before the one in effect), so earlier frames show the entity as not present.
         /// </summary>
         public void DeletePriorHistory(int frame)
         {
@@ -259,10 +260,18 @@ namespace StreamingVisualize.Model
 
             int stateIndex = NewHistory.GetStateIndexAt(frame);
             if (stateIndex > 0)
-                NewHistory.DeleteAllBeforeIndex(stateIndex);
+            {
+                NewHistory.DeleteAllBeforeIndex(stateIndex - 1);
+                NewHistory.GetStateByIndex(0).SetDeleted();
+                NewHistory.GetStateByIndex(0).SetFrameNumber(0);
+            }
             stateIndex = PositionHistory.GetStateIndexAt(frame);
             if (stateIndex > 0)
-                PositionHistory.DeleteAllBeforeIndex(stateIndex);
+            {
+                PositionHistory.DeleteAllBeforeIndex(stateIndex - 1);
+                PositionHistory.GetStateByIndex(0).SetDeleted();
+                PositionHistory.GetStateByIndex(0).SetFrameNumber(0);
+            }
         }
 
         public void ChangeLoadedState(int frameNumber, Streamable.Status status, Scene scene)
