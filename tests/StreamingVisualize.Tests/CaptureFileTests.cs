@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using StreamingVisualize.Model;
 using StreamingVisualize.View;
 using Xunit;
@@ -53,6 +54,28 @@ namespace StreamingVisualize.Tests
             {
                 client.Close();
             }
+        }
+
+        [Fact]
+        public void SaveLeavesTheLockOfTheViewsFree()
+        {
+            Record();
+            ProgressView progress = new ProgressView("t", 10);
+            bool saved = false;
+            Thread saver = new Thread(() => saved = FlexibleClient.SaveCapture(Scene, Path.Combine(Folder, "capture.svz"), progress));
+            // The save waits at the frames, which take this lock.
+            lock (Scene.GetFrame(3).NeededList)
+            {
+                saver.Start();
+                while (saver.ThreadState != ThreadState.WaitSleepJoin)
+                    Thread.Sleep(1);
+                bool free = Monitor.TryEnter(Scene.LockObj);
+                if (free)
+                    Monitor.Exit(Scene.LockObj);
+                Assert.True(free);
+            }
+            saver.Join();
+            Assert.True(saved);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using StreamingVisualize.Model;
 
 namespace StreamingVisualize.Controller
@@ -70,20 +71,36 @@ namespace StreamingVisualize.Controller
             }
         }
 
+        /// <summary>
+        /// While a save holds the scene, the lines stay queued and this call is tried again later,
+        /// so the window's thread stays free.
+        /// </summary>
         private void ApplyPendingLines()
         {
-            string[] lines;
-            lock (Lines)
+            if (!Monitor.TryEnter(Scene))
             {
-                lines = Lines.ToArray();
-                Lines.Clear();
+                Task.Delay(100).ContinueWith(task => Controller.ClientWindow.BeginInvoke((Action)ApplyPendingLines));
+                return;
             }
-            lock (Scene.LockObj)
+            try
             {
-                foreach (string line in lines)
+                string[] lines;
+                lock (Lines)
                 {
-                    ApplyLine(line);
+                    lines = Lines.ToArray();
+                    Lines.Clear();
                 }
+                lock (Scene.LockObj)
+                {
+                    foreach (string line in lines)
+                    {
+                        ApplyLine(line);
+                    }
+                }
+            }
+            finally
+            {
+                Monitor.Exit(Scene);
             }
         }
 

@@ -130,6 +130,7 @@ namespace StreamingVisualize.View
         public void DeletePriorHistory()
         {
             int frame = Scene.CurrentFrameNumber;
+            lock (Scene)
             lock (Scene.LockObj)
             {
                 Scene.DeletePriorHistory(frame);
@@ -234,7 +235,9 @@ namespace StreamingVisualize.View
                     writer.WriteHeader();
                     writer.SetStream(new GZipStream(stream, CompressionMode.Compress));
                     scene.ProgressView = progress;
-                    lock (scene.LockObj)
+                    // The save holds the scene itself: the views take LockObj while they paint, and
+                    // the live feed and Delete history wait for the scene.
+                    lock (scene)
                     {
                         scene.Serialize(writer);
                     }
