@@ -38,10 +38,7 @@ namespace StreamingVisualize.Tests
         public void DeletePriorHistoryLeavesEarlierFramesWithTheEntityNotPresent()
         {
             // The entity appears at frame 3; the history before frame 4 is deleted.
-            Scene.RegisterModule(0, "models");
-            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
-            NextFrames(3);
-            Scene.AddEntity(EntityId, Scene.GetStreamable(Rock), Vector16.Zero, new Vector16(2f, 2f, 2f), 0, null, 0, 0, 0, Vector16.Zero, 1f, 10f, -1);
+            PlaceRockAtFrame3();
             NextFrames(4);
             Controller.SetToFrame(4, true);
 
@@ -69,10 +66,7 @@ namespace StreamingVisualize.Tests
         public void AnalyzeAllTestsCountsNoUnusedArchetypeForAVisibleEntity()
         {
             // Placed at frame 3, visible from frame 4, loaded at frame 5; the test runs 4 to 8.
-            Scene.RegisterModule(0, "models");
-            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
-            NextFrames(3);
-            Scene.AddEntity(EntityId, Scene.GetStreamable(Rock), Vector16.Zero, new Vector16(2f, 2f, 2f), 0, null, 0, 0, 0, Vector16.Zero, 1f, 10f, -1);
+            PlaceRockAtFrame3();
             NextFrames(1);
             Scene.UpdateVisFlags(EntityId, Scene.VisFlagsDef.GbufFlag, 0);
             Scene.AddMarker(1024);

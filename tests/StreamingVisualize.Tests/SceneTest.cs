@@ -76,6 +76,17 @@ namespace StreamingVisualize.Tests
             Scene.AddStatusChange(Rock, (int)Streamable.Status.NOTLOADED);
         }
 
+        /// <summary>
+        /// Frames 0 to 3, with the rock model placed as an entity at frame 3.
+        /// </summary>
+        protected void PlaceRockAtFrame3()
+        {
+            Scene.RegisterModule(0, "models");
+            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
+            NextFrames(3);
+            Scene.AddEntity(EntityId, Scene.GetStreamable(Rock), Vector16.Zero, new Vector16(2f, 2f, 2f), 0, null, 0, 0, 0, Vector16.Zero, 1f, 10f, -1);
+        }
+
         protected void NextFrames(int count)
         {
             for (int i = 0; i < count; i++)
