@@ -83,6 +83,27 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
+        public void AnalyzeAllTestsCountsAnArchetypeLoadedBeforeItsEntityIsVisible()
+        {
+            // Placed at frame 3, loaded at frame 5, visible from frame 6; the test runs 4 to 8.
+            PlaceRockAtFrame3();
+            NextFrames(1);
+            Scene.AddMarker(1024);
+            NextFrames(1);
+            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
+            Scene.AddStatusChange(Rock, (int)Streamable.Status.LOADED);
+            NextFrames(1);
+            Scene.UpdateVisFlags(EntityId, Scene.VisFlagsDef.GbufFlag, 0);
+            NextFrames(2);
+            Scene.AddMarker(2048);
+            NextFrames(1);
+
+            string report = Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount));
+
+            Assert.Contains("Total Unused Archetypes\t1\t", report);
+        }
+
+        [Fact]
         public void AnalyzeAllTestsReportsATestStartingRightAfterTheLastOne()
         {
             NextFrames(2);
@@ -118,6 +139,47 @@ namespace StreamingVisualize.Tests
             NextFrames(1);
 
             Assert.Contains("2 - 4", Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount)));
+        }
+
+        [Fact]
+        public void AnalyzeAllTestsEndsAReadWithoutLoadTimeAtTheNextRead()
+        {
+            // The rock is read twice for one request; only the second read has a load time.
+            Scene.RegisterModule(0, "models");
+            Scene.RegisterModule(2, "maps");
+            Scene.RegisterDevice(0, "disc");
+            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
+            NextFrames(2);
+            Scene.AddMarker(1024);
+            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
+            Scene.AddIssueRequest(1f, Rock, 0, 1, 100, 0);
+            Scene.AddProcessRequest(1.5f, 0, 1);
+            Scene.AddIssueRequest(2f, Rock, 0, 2, 100, 0);
+            NextFrames(1);
+            Scene.AddProcessRequest(2.5f, 0, 2);
+            Scene.AddFinishRequest(3f, 0, 2);
+            NextFrames(1);
+            Scene.AddIssueRequest(4f, Rock, 0, 3, 100, 0);
+            Scene.AddMarker(2048);
+            NextFrames(1);
+
+            string report = Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount));
+
+            // Module 1 is not registered: the report leaves it out and names module 2.
+            Assert.Contains("disc models Stream Time\t1.50\t", report);
+            Assert.Contains("disc maps Stream Time\t0.00\t", report);
+        }
+
+        [Fact]
+        public void UpdateEntityTakesAKnownEntityOffItsStreamable()
+        {
+            PlaceRockAtFrame3();
+            NextFrames(1);
+
+            Scene.UpdateEntity(EntityId, null, 0, 0, Vector16.Zero, new Vector16(2f, 2f, 2f), 0, Vector16.Zero, 1f, 10f, -1);
+
+            Assert.Null(EntityOf(Scene).NewHistory.PresentState.Streamable);
+            Assert.Empty(Scene.GetStreamable(Rock).Entities);
         }
 
         [Fact]

@@ -492,12 +492,12 @@ namespace StreamingVisualize.Model
                         int eventIndex2 = eventIndex;
                         while (eventIndex2 < eventCount && device.DeviceEvents[eventIndex2].Time < WallclockEnd && device.DeviceEvents[eventIndex2].Action != DeviceEvent.ActionType.READ) eventIndex2++;
 
-                        // If another READ starts on this device before that LoadTime, the stream
-                        // ends there instead. This keeps busy spans on one device from
-                        // overlapping.
+                        // If another READ starts on this device before that LoadTime, or no
+                        // LoadTime was found, the stream ends there instead. This keeps busy spans
+                        // on one device from overlapping.
                         if (eventIndex2 < eventCount && device.DeviceEvents[eventIndex2].Time < WallclockEnd && device.DeviceEvents[eventIndex2].Action == DeviceEvent.ActionType.READ)
                         {
-                            if (device.DeviceEvents[eventIndex2].Time < previousLoadTime)
+                            if (previousLoadTime == -1.0f || device.DeviceEvents[eventIndex2].Time < previousLoadTime)
                             {
                                 previousLoadTime = device.DeviceEvents[eventIndex2].Time;
                             }
@@ -587,6 +587,7 @@ namespace StreamingVisualize.Model
                             }
                         }
                         entityState = history_state;
+                        state_loaded_frame = history_state.Frame;
                     }
 
                     // The final state has no successor, so it is marked up to LastFrame
@@ -1036,8 +1037,8 @@ namespace StreamingVisualize.Model
             column.Add(string.Format("{0:F2}", RequestCount / frameCountf)); // requests per frame
             column.Add(string.Format("{0:F}", AvgReqToLoaded[0])); // Avg req-to-load
 
-            // Slot 0 is the all-devices total, and slot i is device i - 1. Missing devices are
-            // skipped here and in the header alike, which keeps the rows aligned.
+            // Slot 0 is the all-devices total, and slot i is device i - 1. Missing devices and
+            // modules are skipped here and in the header alike, which keeps the rows aligned.
             for (int i = 0; i <= Scene.maxDeviceIndex; ++i)
             {
                 if (i == 0 || Scene.GetDevice(i - 1) != null)
@@ -1046,7 +1047,8 @@ namespace StreamingVisualize.Model
                     for (int j = 0; j < Scene.LodTypes.Count; ++j)
                         column.Add(string.Format("{0:F}", StreamTimePerLod[j, i]));
                     for (int j = 0; j < Scene.maxModuleIndex; ++j)
-                        column.Add(string.Format("{0:F}", StreamTimePerModule[j, i]));
+                        if (Scene.GetModule(j) != null)
+                            column.Add(string.Format("{0:F}", StreamTimePerModule[j, i]));
                 }
             }
 
@@ -1103,7 +1105,8 @@ namespace StreamingVisualize.Model
                     for (int j = 0; j < Scene.LodTypes.Count; ++j)
                         column.Add(string.Format("{0} {1} Stream Time", deviceName, Scene.LodTypes[j].Name));
                     for (int j = 0; j < Scene.maxModuleIndex; ++j)
-                        column.Add(string.Format("{0} {1} Stream Time", deviceName, Scene.GetModule(j).Name));
+                        if (Scene.GetModule(j) != null)
+                            column.Add(string.Format("{0} {1} Stream Time", deviceName, Scene.GetModule(j).Name));
                 }
             }
 
