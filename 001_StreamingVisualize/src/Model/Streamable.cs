@@ -162,7 +162,7 @@ namespace StreamingVisualize.Model
 
             public object Clone()
             {
-                return new Identity { Name = Name };
+                return new Identity { Name = Name, LodTypeId = LodTypeId, Dependencies = new List<Streamable>(Dependencies), Dependents = new List<Streamable>(Dependents) };
             }
 
             // 0 means they are equal but 1 means present non-equal.

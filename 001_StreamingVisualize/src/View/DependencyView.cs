@@ -46,7 +46,8 @@ namespace StreamingVisualize.View
         {
             if (Streamable == null || Streamable.IdentityHistory.GetStateAt(FrameNumber) == null)
             {
-                DependencyControl.Controls.Clear();
+                while (DependencyControl.Controls.Count > 0)
+                    DependencyControl.Controls[0].Dispose();
                 return;
             }
             DependencyControl.SetStreamable(Streamable, FrameNumber, Scene, true);

@@ -845,9 +845,10 @@ namespace StreamingVisualize.View
         {
             MapData[] mapDataArray;
             Dictionary<int, MapData> mapDatas = Scene.MapDatas;
-            // Snapshots the values under the lock so drawing runs without holding it and the
-            // dictionary may change meanwhile. An empty dictionary draws nothing, not even the
-            // selection.
+            MapData selectedMapdata = null;
+            // Snapshots the values and the selected map under the lock so drawing runs without
+            // holding it and the dictionary may change meanwhile. An empty dictionary draws
+            // nothing, not even the selection.
             lock (mapDatas)
             {
                 if (mapDatas.Count == 0)
@@ -855,6 +856,9 @@ namespace StreamingVisualize.View
 
                 mapDataArray = new MapData[mapDatas.Count];
                 mapDatas.Values.CopyTo(mapDataArray, 0);
+                // Map data is keyed by the streamable's strIndex.
+                if (selectedStreamable != null)
+                    mapDatas.TryGetValue(selectedStreamable.StrIndex, out selectedMapdata);
             }
             foreach (MapData mapData in mapDataArray)
             {
@@ -862,11 +866,8 @@ namespace StreamingVisualize.View
                     DrawImap(g, mapData, solid);
             }
 
-            // The selected map is drawn again last so it sits above overlapping maps. Map data is
-            // looked up by the streamable's index.
-            MapData selectedMapdata;
-            if (selectedStreamable != null
-                && mapDatas.TryGetValue(selectedStreamable.Index, out selectedMapdata))
+            // The selected map is drawn again last so it sits above overlapping maps.
+            if (selectedMapdata != null)
             {
                 DrawImap(g, selectedMapdata, solid);
             }
@@ -1297,7 +1298,7 @@ namespace StreamingVisualize.View
 
             bool aquired = false;
             object lockObj = Scene.LockObj;
-            // Only the list reference is taken under the lock.
+            // The list is walked under the lock, as in the paint path.
             List<BoxSearch> searches;
             try
             {
@@ -1305,16 +1306,16 @@ namespace StreamingVisualize.View
 
                 // Search boxes
                 searches = Scene.GetFrame(FrameNumber).BoxSearches;
+                foreach (BoxSearch search in searches)
+                {
+                    if (IsHit(search, x, y))
+                        label += "Box search " + Scene.SearchTypes.GetFlag(search.SearchType) + "\n\n";
+                }
             }
             finally
             {
                 if (aquired)
                     Monitor.Exit(lockObj);
-            }
-            foreach (BoxSearch search in searches)
-            {
-                if (IsHit(search, x, y))
-                    label += "Box search " + Scene.SearchTypes.GetFlag(search.SearchType) + "\n\n";
             }
 
             // In either selection mode, entities are not hit-tested, so cullboxes and maps
@@ -1514,7 +1515,7 @@ namespace StreamingVisualize.View
         {
             // Counts as a click only for the left button, under 30 pixels of total movement and
             // under 300 ms held. It selects whatever the last MouseMove found under the cursor.
-            if (streamable != null && e.Button == MouseButtons.Left && DraggingDist < 30)
+            if ((streamable != null || lastHoveredCullbox != null) && e.Button == MouseButtons.Left && DraggingDist < 30)
             {
                 if (DateTime.Now.TimeOfDay.TotalMilliseconds - MouseDownTime < 300)
                 {
@@ -1522,7 +1523,8 @@ namespace StreamingVisualize.View
                     // therefore does not recentre the view if the controller calls back into this
                     // view.
                     ChangingSelection = true;
-                    Controller.OnSelectStreamable(streamable, true);
+                    if (streamable != null)
+                        Controller.OnSelectStreamable(streamable, true);
                     if (entity != null)
                         Controller.OnSelectEntity(entity, true);
 

@@ -244,7 +244,9 @@ namespace StreamingVisualize.View.Components
 			// Set before CreateNodeTree, which reads dependencies at this.Frame.
 			this.Frame = frame;
 
-			Controls.Clear();
+			// Disposing a label removes it from Controls.
+			while (Controls.Count > 0)
+				Controls[0].Dispose();
 
 			Root = CreateNodeTree(Streamable, scene, showMapDeps);
 			AddNodes(Root);
