@@ -19,7 +19,7 @@ namespace StreamingVisualize
 			{
 				// Console output and error output both go to this file. If the file cannot be
 				// opened, the program exits before any window is shown.
-				ostrm = new FileStream("c:/strvizdbg.txt", FileMode.OpenOrCreate, FileAccess.Write);
+				ostrm = new FileStream("c:/strvizdbg.txt", FileMode.Create, FileAccess.Write);
 				writer = new StreamWriter(ostrm);
 			}
 			catch (Exception e)

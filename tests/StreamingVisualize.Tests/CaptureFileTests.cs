@@ -20,6 +20,7 @@ namespace StreamingVisualize.Tests
                 Assert.Equal("assets", loaded.AssetType);
                 Assert.Equal(7, loaded.FrameCount);
                 Assert.Equal(1 | 1024, loaded.GetFrame(2).Flags);
+                Assert.Equal(new[] { 2, 4 }, loaded.Markers);
                 Assert.Equal("MyTest", loaded.GetFrame(2).MarkerText);
                 Assert.Equal(2f, loaded.GetFrame(4).CamPos.Y);
 

@@ -329,16 +329,16 @@ namespace StreamingVisualize.Controller
                         <modelName>v_int_skylight_sectbgr</modelName>
                       </CEntityPickEvent>
                     */
-                    string mapSection = playback.LastEntityMapSection;
-                    // Everything from the last '.' is cut, then any streaming suffix. For example
-                    // "abc_strm_2.x" becomes "abc_strm_2" and then "abc".
-                    int interiorSuffix = mapSection.LastIndexOf('.');
-                    if (interiorSuffix != -1)
-                        mapSection = mapSection.Substring(0, interiorSuffix);
-                    mapSection = GetMapSectionNameFromIMAPName(mapSection);
-
                     lock (playback)
                     {
+                        string mapSection = playback.LastEntityMapSection;
+                        // Everything from the last '.' is cut, then any streaming suffix. For
+                        // example "abc_strm_2.x" becomes "abc_strm_2" and then "abc".
+                        int interiorSuffix = mapSection.LastIndexOf('.');
+                        if (interiorSuffix != -1)
+                            mapSection = mapSection.Substring(0, interiorSuffix);
+                        mapSection = GetMapSectionNameFromIMAPName(mapSection);
+
                         element = new XElement("CEntityPickEvent",
                             new XElement("guid",
                                 new XAttribute("value", playback.LastEntityGuid)),

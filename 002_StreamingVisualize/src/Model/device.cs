@@ -38,7 +38,7 @@ namespace StreamingVisualize.Model {
                 int frame = DeviceEvents[i].Frame;
                 if (frame != lastFrame) {
                     for (int j = lastFrame + 1; j <= frame; j++) {
-                        FrameToRow[j] = i;
+                        FrameToRow[j] = (j < frame && i > 0) ? i - 1 : i;
                     }
                     lastFrame = frame;
                 }

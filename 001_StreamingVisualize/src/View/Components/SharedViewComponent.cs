@@ -60,6 +60,7 @@ namespace StreamingVisualize.View.Components
                 return;
             }
 
+            Maps.Clear();
             ReadSetting();
 
             string[] filenames = null;

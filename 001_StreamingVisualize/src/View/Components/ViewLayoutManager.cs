@@ -262,8 +262,9 @@ namespace StreamingVisualize.View.Components
             vBottomSplitter.AddChild(searchView);
             vBottomSplitter.AddChild(eventList);
 
-            // Each call writes the default tree to this fixed path, replacing any earlier file.
-            TextWriter textWriter = new StreamWriter("c:\\svlayout.xml");
+            // Each call writes the default tree to svlayout.xml in the user's temp folder,
+            // replacing any earlier file.
+            TextWriter textWriter = new StreamWriter(Path.Combine(Path.GetTempPath(), "svlayout.xml"));
             XmlSerializer serializer = new XmlSerializer(typeof(LayoutComponent));
             serializer.Serialize(textWriter, Root);
             textWriter.Close();
