@@ -262,9 +262,11 @@ namespace StreamingVisualize.View.Components
             vBottomSplitter.AddChild(searchView);
             vBottomSplitter.AddChild(eventList);
 
-            // Each call writes the default tree to svlayout.xml in the user's temp folder,
-            // replacing any earlier file.
-            TextWriter textWriter = new StreamWriter(Path.Combine(Path.GetTempPath(), "svlayout.xml"));
+            // Each call writes the default tree to svlayout.xml in the user's local application
+            // data folder, replacing any earlier file.
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            Directory.CreateDirectory(folder);
+            TextWriter textWriter = new StreamWriter(Path.Combine(folder, "svlayout.xml"));
             XmlSerializer serializer = new XmlSerializer(typeof(LayoutComponent));
             serializer.Serialize(textWriter, Root);
             textWriter.Close();
