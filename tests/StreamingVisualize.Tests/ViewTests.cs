@@ -21,6 +21,16 @@ namespace StreamingVisualize.Tests
             }
         }
 
+        private class ClickableTimeline : StreamingTimeline
+        {
+            public void Click(int x, int y)
+            {
+                MouseEventArgs mouse = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+                OnMouseDown(mouse);
+                OnMouseUp(mouse);
+            }
+        }
+
         private static MenuItem FindMenuItem(Menu menu, string text)
         {
             foreach (MenuItem item in menu.MenuItems)
@@ -30,6 +40,22 @@ namespace StreamingVisualize.Tests
                     return found;
             }
             return null;
+        }
+
+        [Fact]
+        public void TimelineClickSelectsTheFrameUnderTheMouse()
+        {
+            // Frame i starts at i * 10 ms; at 0.2 ms a pixel, x = 125 is 25 ms, inside frame 2.
+            NextFrames(5);
+            for (int i = 0; i < Scene.FrameCount; i++)
+                Scene.GetFrame(i).Time = i * 0.01f;
+            ClickableTimeline view = new ClickableTimeline();
+            view.Register(Controller, Scene);
+            Controller.RegisterView(view);
+
+            view.Click(125, 10);
+
+            Assert.Equal(2, Scene.CurrentFrameNumber);
         }
 
         [Fact]
