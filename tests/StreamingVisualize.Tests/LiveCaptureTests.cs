@@ -114,6 +114,7 @@ namespace StreamingVisualize.Tests
                 Scene loaded = FlexibleClient.LoadCapture(path);
                 loaded.Playback.Terminate();
                 Assert.Equal("rock.mdl", loaded.GetStreamable(10).CurrentName);
+                Assert.Same(loaded.DummyStreamableModule, loaded.StreamableLookup["pack.rpf"].Module);
                 client.Close();
             }
         }

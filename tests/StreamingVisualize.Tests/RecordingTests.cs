@@ -1,3 +1,4 @@
+using System.Linq;
 using StreamingVisualize.Model;
 using StreamingVisualize.View;
 using Xunit;
@@ -19,6 +20,38 @@ namespace StreamingVisualize.Tests
             Controller.SetToFrame(5, true);
             Assert.Equal(Streamable.Status.LOADED, rock.CurrentStatus);
             Assert.Equal(Streamable.Status.LOADED, EntityOf(Scene).CurrentState.LoadedState);
+        }
+
+        [Fact]
+        public void MapDataEntityPlacedAgainAfterDeleteGetsItsModel()
+        {
+            Record();
+            Streamable rock = Scene.GetStreamable(Rock);
+            Scene.DeleteEntity(EntityId);
+            NextFrames(1);
+
+            Scene.AddMapDataEntity(SubCell, EntityId, Rock, new Box16 { BoxMin = new Vector16(1f, 1f, 1f), BoxMax = new Vector16(2f, 2f, 2f) },
+                0, 77, 0, 0, Vector16.Zero, 1f, 50f, -1);
+            Scene.AddStatusChange(Rock, (int)Streamable.Status.LOADED);
+
+            Entity.NewState placed = EntityOf(Scene).NewHistory.PresentState;
+            Assert.Same(rock, placed.Streamable);
+            Assert.Equal(Streamable.Status.LOADED, placed.LoadedState);
+        }
+
+        [Fact]
+        public void UnrequestWhileLookingBackMarksTheRequestsOfTheFrameBeforeThePresentOne()
+        {
+            Record();
+            NextFrames(1);
+            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
+            NextFrames(1);
+            Controller.SetToFrame(3, true);
+
+            Scene.AddUnrequest(Rock, "far", -1, 0f);
+
+            Assert.Equal(0x40000000, Scene.GetFrame(7).requests.Single().Flags & 0x40000000);
+            Assert.Equal(0, Scene.GetFrame(2).requests.Single().Flags & 0x40000000);
         }
 
         [Fact]
@@ -104,6 +137,26 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
+        public void AnalyzeAllTestsCountsTheReloadOfAStreamableLoadedBeforeTheTest()
+        {
+            Record();
+            Scene.AddMarker(1024);
+            NextFrames(1);
+            Scene.AddStatusChange(Rock, (int)Streamable.Status.LOADED);
+            Scene.MissingLod(EntityId, false);
+            Scene.DeleteEntity(EntityId);
+            NextFrames(1);
+            Scene.AddMarker(2048);
+            NextFrames(1);
+
+            string report = Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount));
+
+            // The second test: loaded at 4, unloaded at 6 when it starts, loaded again at 7; the
+            // entity reported with a missing LOD is deleted in the same frame.
+            Assert.Contains("Total Double Loads\t0\t1\t", report);
+        }
+
+        [Fact]
         public void AnalyzeAllTestsReportsATestStartingRightAfterTheLastOne()
         {
             NextFrames(2);
@@ -142,9 +195,10 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
-        public void AnalyzeAllTestsEndsAReadWithoutLoadTimeAtTheNextRead()
+        public void AnalyzeAllTestsSumsTheStreamTimeOfEachModule()
         {
-            // The rock is read twice for one request; only the second read has a load time.
+            // The rock is read twice for one request; only the second read has a load time. A
+            // file of no module is read after it.
             Scene.RegisterModule(0, "models");
             Scene.RegisterModule(2, "maps");
             Scene.RegisterDevice(0, "disc");
@@ -158,6 +212,9 @@ namespace StreamingVisualize.Tests
             NextFrames(1);
             Scene.AddProcessRequest(2.5f, 0, 2);
             Scene.AddFinishRequest(3f, 0, 2);
+            Scene.AddStreamerRead(3.2f, 0, 7, "pack.rpf", 100);
+            Scene.AddProcessRequest(3.2f, 0, 7);
+            Scene.AddFinishRequest(3.5f, 0, 7);
             NextFrames(1);
             Scene.AddIssueRequest(4f, Rock, 0, 3, 100, 0);
             Scene.AddMarker(2048);

@@ -80,6 +80,26 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
+        public void ChangeViewShowsTheNewViewAtTheCurrentFrame()
+        {
+            Record();
+            FlexibleClient client = FlexibleClient.OpenCapture(SavedCapture());
+            try
+            {
+                client.Controller.SetToFrame(4, true);
+
+                client.Controller.ChangeViewItem(client.Controller.Views[0], 1);
+
+                EntityView view = (EntityView)client.Controller.Views.Last();
+                Assert.Same(client.Scene.GetFrame(4), view.Frame);
+            }
+            finally
+            {
+                client.Close();
+            }
+        }
+
+        [Fact]
         public void EntityViewClickSelectsTheCullboxInCullboxSelectionMode()
         {
             Record();

@@ -371,6 +371,9 @@ namespace StreamingVisualize.Model
                     {
                         Entity.NewState entityState = entity.NewHistory.GetStateAt(frameNumber);
                         Streamable streamable = entityState.Streamable;
+                        // An entity deleted in this frame has no streamable left.
+                        if (streamable == null)
+                            continue;
 
                         BadLod lodState;
                         if (!CurrentLodStates.TryGetValue(streamable, out lodState))
@@ -509,8 +512,12 @@ namespace StreamingVisualize.Model
                         float streamTime = previousLoadTime - nextTime;
 
 
-                        StreamTimePerModule[streamable.Module.Index, 0] += streamTime;
-                        StreamTimePerModule[streamable.Module.Index, deviceIndex + 1] += streamTime;
+                        // Files of no module, like the request counts above, go to no module's total.
+                        if (streamable.Module != Scene.DummyStreamableModule)
+                        {
+                            StreamTimePerModule[streamable.Module.Index, 0] += streamTime;
+                            StreamTimePerModule[streamable.Module.Index, deviceIndex + 1] += streamTime;
+                        }
                         int lodTypeId = streamable.IdentityHistory.GetStateAt(device.DeviceEvents[eventIndex - 1].Frame).LodTypeId;
                         // The -1 LOD type id means "no LOD type", and such streams are left out of
                         // the per-LOD totals.
@@ -651,8 +658,13 @@ namespace StreamingVisualize.Model
                             GarbageCollected++;
                         }
 
+                        // Events before the range still set the status an unload in it starts from.
                         if (evt.FrameNumber < FirstFrame)
+                        {
+                            if (evt.GetStatusChange() != Streamable.Status.INVALID)
+                                lastStatus = evt.GetStatusChange();
                             continue;
+                        }
 
                         // This relies on events being in ascending frame order. It also keeps
                         // evt.FrameNumber - FirstFrame inside the WasVisible bounds further down.

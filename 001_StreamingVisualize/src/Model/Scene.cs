@@ -502,8 +502,7 @@ namespace StreamingVisualize.Model
             evt.Context = StringPool.GetString(context);
             streamable.Events.Add(evt);
             // The 0x40000000 bit is set on every request for this streamable in the present frame.
-            // The second loop does the same for the frame before CurrentFrameNumber, which
-            // MarkNewFrame moves only in follow mode.
+            // The second loop does the same for the frame before it.
             foreach (Request r in thisFrame.requests)
             {
                 if (r.Streamable == streamable)
@@ -513,9 +512,9 @@ namespace StreamingVisualize.Model
             }
             // Sometimes we get a PROCESS event, but not a COMPLETE, with the COMPLETE coming next frame.
             // We treat the ones with no COMPLETE as PROCESSES but should draw them as being ongoing.
-            if (CurrentFrameNumber > 0)
+            if (PresentFrameNumber > 0)
             {
-                Frame prevFrame = GetFrame(CurrentFrameNumber - 1);
+                Frame prevFrame = GetFrame(PresentFrameNumber - 1);
                 foreach (Request r in prevFrame.requests)
                 {
                     if (r.Streamable == streamable)
@@ -1325,7 +1324,7 @@ namespace StreamingVisualize.Model
             }
             md.History.PresentState.Entities.Add(entity);
 
-            Streamable entityStreamable = entity.NewHistory.PresentState.Streamable;
+            Streamable entityStreamable = GetStreamable(entityStrIndex);
             if (entityStreamable != null)
             {
                 if (!entityStreamable.IdentityHistory.PresentState.Dependencies.Contains(mapDataStreamable))
@@ -1339,6 +1338,12 @@ namespace StreamingVisualize.Model
             if (newState.Streamable != entityStreamable || newState.GUID != guid || newState.MapDataStreamable != mapDataStreamable)
             {
                 newState = (Entity.NewState)entity.NewHistory.GetStateForWriting(this);
+                // An entity placed again after DeleteEntity is linked to its streamable anew.
+                if (entityStreamable != null && !entityStreamable.Entities.Contains(entity))
+                {
+                    entityStreamable.Entities.Add(entity);
+                    newState.LoadedState = entityStreamable.History.PresentState.Status;
+                }
                 newState.Streamable = entityStreamable;
                 newState.GUID = guid;
                 newState.MapDataStreamable = mapDataStreamable;
@@ -1717,6 +1722,8 @@ namespace StreamingVisualize.Model
                 }
                 AllStreamables.Add(streamable);
                 StrIndexToIndex[streamable.StrIndex] = streamable.Index;
+                // The dummy module's index is written as 0, so it reads back as module 0.
+                streamable.Module = DummyStreamableModule;
             }
 
             // A StrIndex seen twice is only reported. The later slot wins in StrIndexToIndex.

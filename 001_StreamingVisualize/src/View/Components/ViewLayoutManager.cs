@@ -311,6 +311,8 @@ namespace StreamingVisualize.View.Components
             component.Instantiate(this, controller, controller.Scene);
             component.Parent.AddSingleChildControl(component);
             component.EndCreateView(this, controller, controller.Scene);
+            // The new view starts at the frame the other views show.
+            ((IViewController)component.control).SetToFrame(controller.Scene.CurrentFrameNumber);
 
             ControlToComponentMap[component.control] = component;
             // The new control is its own controller. The old controller reference is no longer in
