@@ -95,45 +95,30 @@ namespace StreamingVisualize.Tests
             Assert.Contains("MyTest", report);
         }
 
-        [Fact]
-        public void AnalyzeAllTestsCountsNoUnusedArchetypeForAVisibleEntity()
+        [Theory]
+        [InlineData(4, 0)]
+        [InlineData(6, 1)]
+        public void AnalyzeAllTestsCountsAnArchetypeLoadedWhileItsEntityIsNotVisibleAsUnused(int visibleFrame, int unused)
         {
-            // Placed at frame 3, visible from frame 4, loaded at frame 5; the test runs 4 to 8.
+            // Placed at frame 3, loaded at frame 5, visible from visibleFrame; the test runs 4 to 8.
             PlaceRockAtFrame3();
-            NextFrames(1);
-            Scene.UpdateVisFlags(EntityId, Scene.VisFlagsDef.GbufFlag, 0);
-            Scene.AddMarker(1024);
-            NextFrames(1);
-            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
-            Scene.AddStatusChange(Rock, (int)Streamable.Status.LOADED);
-            NextFrames(3);
-            Scene.AddMarker(2048);
-            NextFrames(1);
+            for (int frame = 4; frame <= 9; frame++)
+            {
+                NextFrames(1);
+                if (frame == visibleFrame)
+                    Scene.UpdateVisFlags(EntityId, Scene.VisFlagsDef.GbufFlag, 0);
+                if (frame == 4 || frame == 8)
+                    Scene.AddMarker(frame == 4 ? 1024 : 2048);
+                if (frame == 5)
+                {
+                    Scene.AddRequest(Rock, 0, 1f, 1f, "near");
+                    Scene.AddStatusChange(Rock, (int)Streamable.Status.LOADED);
+                }
+            }
 
             string report = Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount));
 
-            Assert.Contains("Total Unused Archetypes\t0\t", report);
-        }
-
-        [Fact]
-        public void AnalyzeAllTestsCountsAnArchetypeLoadedBeforeItsEntityIsVisible()
-        {
-            // Placed at frame 3, loaded at frame 5, visible from frame 6; the test runs 4 to 8.
-            PlaceRockAtFrame3();
-            NextFrames(1);
-            Scene.AddMarker(1024);
-            NextFrames(1);
-            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
-            Scene.AddStatusChange(Rock, (int)Streamable.Status.LOADED);
-            NextFrames(1);
-            Scene.UpdateVisFlags(EntityId, Scene.VisFlagsDef.GbufFlag, 0);
-            NextFrames(2);
-            Scene.AddMarker(2048);
-            NextFrames(1);
-
-            string report = Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount));
-
-            Assert.Contains("Total Unused Archetypes\t1\t", report);
+            Assert.Contains("Total Unused Archetypes\t" + unused + "\t", report);
         }
 
         [Fact]
@@ -176,29 +161,10 @@ namespace StreamingVisualize.Tests
         }
 
         [Fact]
-        public void AnalyzeAllTestsTakesAReadThatIsTheDevicesLastEvent()
-        {
-            Scene.RegisterModule(0, "models");
-            Scene.RegisterDevice(0, "disc");
-            Scene.RegisterObject(Rock, Scene.GetModule(0), Pooled("rock.mdl"), 10, 20, 30, -1);
-            NextFrames(2);
-            Scene.AddMarker(1024);
-            Scene.AddRequest(Rock, 0, 1f, 1f, "near");
-            Scene.AddIssueRequest(1f, Rock, 0, 1, 100, 0);
-            NextFrames(1);
-            Scene.AddProcessRequest(1.5f, 0, 1);
-            NextFrames(1);
-            Scene.AddMarker(2048);
-            NextFrames(1);
-
-            Assert.Contains("2 - 4", Scene.AnalyzeAllTests(new ProgressView("t", Scene.FrameCount)));
-        }
-
-        [Fact]
         public void AnalyzeAllTestsSumsTheStreamTimeOfEachModule()
         {
             // The rock is read twice for one request; only the second read has a load time. A
-            // file of no module is read after it.
+            // file of no module is read after it, the device's last event.
             Scene.RegisterModule(0, "models");
             Scene.RegisterModule(2, "maps");
             Scene.RegisterDevice(0, "disc");
@@ -216,7 +182,6 @@ namespace StreamingVisualize.Tests
             Scene.AddProcessRequest(3.2f, 0, 7);
             Scene.AddFinishRequest(3.5f, 0, 7);
             NextFrames(1);
-            Scene.AddIssueRequest(4f, Rock, 0, 3, 100, 0);
             Scene.AddMarker(2048);
             NextFrames(1);
 
