@@ -512,7 +512,7 @@ namespace StreamingVisualize.Model
                         float streamTime = previousLoadTime - nextTime;
 
 
-                        // Files of no module, like the request counts above, go to no module's total.
+                        // As in the request counts above, a file of no module counts toward no module.
                         if (streamable.Module != Scene.DummyStreamableModule)
                         {
                             StreamTimePerModule[streamable.Module.Index, 0] += streamTime;

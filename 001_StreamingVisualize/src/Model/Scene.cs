@@ -1722,7 +1722,7 @@ namespace StreamingVisualize.Model
                 }
                 AllStreamables.Add(streamable);
                 StrIndexToIndex[streamable.StrIndex] = streamable.Index;
-                // The dummy module's index is written as 0, so it reads back as module 0.
+                // Dummies belong to the dummy module, whose index 0 reads back as module 0.
                 streamable.Module = DummyStreamableModule;
             }
 
