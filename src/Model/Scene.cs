@@ -104,7 +104,7 @@ namespace StreamingVisualize.Model
                     //   for this streamable is UNREQUEST
                     if (streamable.History.PresentState.Status != Streamable.Status.UNREGISTERED)
                     {
-                        ((Streamable.State)streamable.History.GetStateForWriting(this)).Status = Streamable.Status.UNREGISTERED;
+                        streamable.History.GetStateForWriting(this).Status = Streamable.Status.UNREGISTERED;
                         streamable.History.ValidateDupe();
                     }
 
@@ -126,7 +126,7 @@ namespace StreamingVisualize.Model
             {
                 Streamable streamable = streamables[index];
 
-                ((Streamable.Identity)streamable.IdentityHistory.GetStateForWriting(PresentFrameNumber, this)).Name = name;
+                streamable.IdentityHistory.GetStateForWriting(PresentFrameNumber, this).Name = name;
                 streamable.IdentityHistory.PresentState.LodTypeId = -1;
                 streamable.IdentityHistory.ValidateDupe();
 
@@ -166,7 +166,7 @@ namespace StreamingVisualize.Model
             int streamableIndex = NextStreamableIndex++;
             Streamable newStreamable = new Streamable();
 
-            ((Streamable.Identity)newStreamable.IdentityHistory.GetStateForWriting(0, this)).Name = name;
+            newStreamable.IdentityHistory.GetStateForWriting(0, this).Name = name;
             newStreamable.IdentityHistory.PresentState.LodTypeId = -1;
             newStreamable.IdentityHistory.ValidateDupe();
 
@@ -258,7 +258,7 @@ namespace StreamingVisualize.Model
                 evt.FrameNumber = PresentFrameNumber;
                 evt.Context = context;
                 streamable.Events.Add(evt);
-                Streamable.State state = ((Streamable.State)streamable.History.GetStateForWriting(this));
+                Streamable.State state = streamable.History.GetStateForWriting(this);
                 state.Flags = flags;
             }
         }
@@ -369,7 +369,7 @@ namespace StreamingVisualize.Model
             streamable.Module = DummyStreamableModule;
             string name = "DUMMY - SHOULD HAVE BEEN REPLACED DURING LOADING (index " + index + ")";
 
-            ((Streamable.Identity)streamable.IdentityHistory.GetStateForWriting(0, this)).Name = name;
+            streamable.IdentityHistory.GetStateForWriting(0, this).Name = name;
             streamable.IdentityHistory.PresentState.LodTypeId = -1;
             streamable.IdentityHistory.ValidateDupe();
 
@@ -400,7 +400,7 @@ namespace StreamingVisualize.Model
             streamable.Module = DummyStreamableModule;
             string name = StringPool.GetString("INVALID STREAMABLE " + strIndex);
 
-            ((Streamable.Identity)streamable.IdentityHistory.GetStateForWriting(0, this)).Name = name;
+            streamable.IdentityHistory.GetStateForWriting(0, this).Name = name;
             streamable.IdentityHistory.PresentState.LodTypeId = -1;
             streamable.IdentityHistory.ValidateDupe();
 
@@ -479,7 +479,7 @@ namespace StreamingVisualize.Model
             // same flags add no states.
             if (streamable.History.PresentState.Flags != flags)
             {
-                ((Streamable.State)streamable.History.GetStateForWriting(this)).Flags = flags;
+                streamable.History.GetStateForWriting(this).Flags = flags;
             }
         }
 
@@ -569,7 +569,7 @@ namespace StreamingVisualize.Model
             deventry.Action = DeviceEvent.ActionType.QUEUE;
             device.DeviceEvents.Add(deventry);
             device.OpenRequests[handle] = streamable;
-            DeviceStreamingState state = ((DeviceStreamingState)device.StreamingState.GetStateForWriting(this));
+            DeviceStreamingState state = device.StreamingState.GetStateForWriting(this);
             // Bit 4 of the request flags is passed through to the device state; the same bit is
             // read again when an orphaned PROCESS is applied.
             state.AddQueued(streamable, (flags & 4) != 0, PresentFrameNumber, time);
@@ -598,7 +598,7 @@ namespace StreamingVisualize.Model
             devEntry.Action = DeviceEvent.ActionType.QUEUE;
             dev.DeviceEvents.Add(devEntry);
             dev.OpenRequests[handle] = streamable;
-            DeviceStreamingState state = ((DeviceStreamingState)dev.StreamingState.GetStateForWriting(this));
+            DeviceStreamingState state = dev.StreamingState.GetStateForWriting(this);
             state.AddQueued(streamable, false, PresentFrameNumber, time);
             RscEvent evt = new RscEvent();
             evt.Action = RscEvent.ActionType.REQUEST;
@@ -652,7 +652,7 @@ namespace StreamingVisualize.Model
                     {
                         Streamable s = dev.OpenRequests[orphan.Handle];
                         RscEvent lastEvent = s.GetLastRequest();
-                        DeviceStreamingState state = ((DeviceStreamingState)dev.StreamingState.GetStateForWriting(this));
+                        DeviceStreamingState state = dev.StreamingState.GetStateForWriting(this);
                         switch (orphan.Type)
                         {
                             case OrphanRequest.ActionType.PROCESS:
@@ -764,7 +764,7 @@ namespace StreamingVisualize.Model
                 streamable = new Streamable();
                 streamable.Module = DummyStreamableModule;
 
-                ((Streamable.Identity)streamable.IdentityHistory.GetStateForWriting(0, this)).Name = filename;
+                streamable.IdentityHistory.GetStateForWriting(0, this).Name = filename;
                 streamable.IdentityHistory.PresentState.LodTypeId = -1;
                 streamable.IdentityHistory.ValidateDupe();
 
@@ -804,7 +804,7 @@ namespace StreamingVisualize.Model
             deventry.LSN = lsn;
             device.DeviceEvents.Add(deventry);
             device.OpenRequests[handle] = streamable;
-            DeviceStreamingState state = ((DeviceStreamingState)device.StreamingState.GetStateForWriting(this));
+            DeviceStreamingState state = device.StreamingState.GetStateForWriting(this);
             state.AddQueued(streamable, true, PresentFrameNumber, time);
             RscEvent evt = new RscEvent();
             evt.Score = -1f;
@@ -891,7 +891,7 @@ namespace StreamingVisualize.Model
                     // and LOD_OK is written at 52.
                     if (e.PrevLodState != e.NewHistory.PresentState.LodState)
                     {
-                        Entity.NewState newState = (Entity.NewState)e.NewHistory.GetStateForWriting(PresentFrameNumber, this);
+                        Entity.NewState newState = e.NewHistory.GetStateForWriting(PresentFrameNumber, this);
                         newState.LodState = e.PrevLodState;
                         e.NewHistory.ValidateDupe();
 
@@ -963,7 +963,7 @@ namespace StreamingVisualize.Model
             entity.EntityId = entityId;
 
             {
-                Entity.PositionState state = (Entity.PositionState)entity.PositionHistory.GetStateForWriting(0, this);
+                Entity.PositionState state = entity.PositionHistory.GetStateForWriting(0, this);
                 state.BoxMin = new Vector16(Vector16.Zero);
                 state.BoxMax = new Vector16(Vector16.Zero);
                 state.SetDeleted();
@@ -971,7 +971,7 @@ namespace StreamingVisualize.Model
             }
 
             {
-                Entity.PositionState state = (Entity.PositionState)entity.PositionHistory.GetStateForWriting(this);
+                Entity.PositionState state = entity.PositionHistory.GetStateForWriting(this);
                 state.BoxMin = boxMin;
                 state.BoxMax = boxMax;
                 state.AdjustPosition();
@@ -981,11 +981,11 @@ namespace StreamingVisualize.Model
             }
 
             {
-                Entity.NewState state = (Entity.NewState)entity.NewHistory.GetStateForWriting(0, this);
+                Entity.NewState state = entity.NewHistory.GetStateForWriting(0, this);
                 state.SetDeleted();
             }
             {
-                Entity.NewState state = (Entity.NewState)entity.NewHistory.GetStateForWriting(this);
+                Entity.NewState state = entity.NewHistory.GetStateForWriting(this);
                 state.LodType = (byte)lodTypeId;
                 state.EntityType = (byte)entityType;
                 state.EntityFlags = entityFlags;
@@ -1025,7 +1025,7 @@ namespace StreamingVisualize.Model
             {
                 if (entity.NewHistory.PresentState.ParentLodEntityId != parentEntityId)
                 {
-                    Entity.NewState newState = (Entity.NewState)entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
+                    Entity.NewState newState = entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
                     newState.ParentLodEntityId = parentEntityId;
                 }
             }
@@ -1055,7 +1055,7 @@ namespace StreamingVisualize.Model
                 if (state.SphereRadius != sphereRadius || !state.SphereCenter.Equals(sphereCenter) ||
                     !state.BoxMin.Equals(boxMin) || !state.BoxMax.Equals(boxMax))
                 {
-                    state = (Entity.PositionState)entity.PositionHistory.GetStateForWriting(PresentFrameNumber, this);
+                    state = entity.PositionHistory.GetStateForWriting(PresentFrameNumber, this);
                     state.BoxMin = boxMin;
                     state.BoxMax = boxMax;
                     state.AdjustPosition();
@@ -1078,7 +1078,7 @@ namespace StreamingVisualize.Model
                 return;
             }
 
-            Entity.NewState newState = (Entity.NewState)entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
+            Entity.NewState newState = entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
             newState.LodType = (byte)lodType;
             newState.EntityType = (byte)entityType;
             newState.EntityFlags = entityFlags;
@@ -1125,12 +1125,12 @@ namespace StreamingVisualize.Model
                     oldStreamable.Entities.Remove(entity);
                 }
                 {
-                    Entity.NewState newState = (Entity.NewState)entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
+                    Entity.NewState newState = entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
                     newState.SetDeleted();
                     entity.NewHistory.ValidateDupe();
                 }
                 {
-                    Entity.PositionState state = (Entity.PositionState)entity.PositionHistory.GetStateForWriting(PresentFrameNumber, this);
+                    Entity.PositionState state = entity.PositionHistory.GetStateForWriting(PresentFrameNumber, this);
                     state.SetDeleted();
                     entity.PositionHistory.ValidateDupe();
                 }
@@ -1150,7 +1150,7 @@ namespace StreamingVisualize.Model
                 Entity.NewState.LodStates lodState = parentLodMissing ? Entity.NewState.LodStates.LOD_MISSING : Entity.NewState.LodStates.LOD_LOW;
                 if (entity.NewHistory.PresentState.LodState != lodState)
                 {
-                    Entity.NewState newState = (Entity.NewState)entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
+                    Entity.NewState newState = entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
                     newState.LodState = lodState;
                     entity.NewHistory.ValidateDupe();
                 }
@@ -1184,7 +1184,7 @@ namespace StreamingVisualize.Model
             {
                 if (entity.NewHistory.PresentState.PhaseFlags != phaseFlags || entity.NewHistory.PresentState.OptionFlags != optionFlags)
                 {
-                    Entity.NewState state = (Entity.NewState)entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
+                    Entity.NewState state = entity.NewHistory.GetStateForWriting(PresentFrameNumber, this);
                     state.PhaseFlags = phaseFlags;
                     state.OptionFlags = optionFlags;
                     entity.NewHistory.ValidateDupe();
@@ -1337,7 +1337,7 @@ namespace StreamingVisualize.Model
             Entity.NewState newState = entity.NewHistory.PresentState;
             if (newState.Streamable != entityStreamable || newState.GUID != guid || newState.MapDataStreamable != mapDataStreamable)
             {
-                newState = (Entity.NewState)entity.NewHistory.GetStateForWriting(this);
+                newState = entity.NewHistory.GetStateForWriting(this);
                 // An entity placed again after DeleteEntity is linked to its streamable anew.
                 if (entityStreamable != null && !entityStreamable.Entities.Contains(entity))
                 {
@@ -1354,7 +1354,7 @@ namespace StreamingVisualize.Model
             if (!entity.PositionHistory.PresentState.BoxMin.Equals(entityBox.BoxMin) ||
                 !entity.PositionHistory.PresentState.BoxMax.Equals(entityBox.BoxMax))
             {
-                Entity.PositionState ps = (Entity.PositionState)entity.PositionHistory.GetStateForWriting(this);
+                Entity.PositionState ps = entity.PositionHistory.GetStateForWriting(this);
                 ps.BoxMin = entityBox.BoxMin;
                 ps.BoxMax = entityBox.BoxMax;
                 ps.AdjustPosition();
@@ -1377,8 +1377,8 @@ namespace StreamingVisualize.Model
                 entity.EntityId = entityId;
                 CurrentFrame.EntityMap.Add(entityId, entity);
                 CurrentFrame.Entities.Add(entity);
-                ((Entity.NewState)entity.NewHistory.GetStateForWriting(0, this)).SetDeleted();
-                ((Entity.PositionState)entity.PositionHistory.GetStateForWriting(0, this)).SetDeleted();
+                entity.NewHistory.GetStateForWriting(0, this).SetDeleted();
+                entity.PositionHistory.GetStateForWriting(0, this).SetDeleted();
             }
 
             entry.entity = entity;
@@ -1778,7 +1778,7 @@ namespace StreamingVisualize.Model
             {
                 for (int k = 0; k < entity.NewHistory.StateCount; k++)
                 {
-                    Entity.NewState state = (Entity.NewState)entity.NewHistory.GetStateByIndex(k);
+                    Entity.NewState state = entity.NewHistory.GetStateByIndex(k);
                     if (state.LodState != Entity.NewState.LodStates.LOD_OK)
                     {
                         int end = (k < entity.NewHistory.StateCount - 1) ? entity.NewHistory.GetStateByIndex(k + 1).Frame : frames.Count;
