@@ -307,7 +307,7 @@ namespace StreamingVisualize.Model
                 {
                     // A request with this flag bit set is only counted as doomed. It is left out
                     // of RequestCount and the per-module counts.
-                    if ((frame.requests[i].Flags & 1073741824) != 0)
+                    if ((frame.requests[i].Flags & Request.DOOMED) != 0)
                     {
                         DoomedRequestCount++;
                     }
@@ -347,7 +347,7 @@ namespace StreamingVisualize.Model
 
                 foreach (Request request in frame.requests)
                 {
-                    if ((request.Flags & 1073741824) == 0)
+                    if ((request.Flags & Request.DOOMED) == 0)
                     {
                         Streamable streamable = request.Streamable;
                         StreamableState state2;

@@ -501,13 +501,13 @@ namespace StreamingVisualize.Model
             evt.Score = score;
             evt.Context = StringPool.GetString(context);
             streamable.Events.Add(evt);
-            // The 0x40000000 bit is set on every request for this streamable in the present frame.
+            // The DOOMED bit is set on every request for this streamable in the present frame.
             // The second loop does the same for the frame before it.
             foreach (Request r in thisFrame.requests)
             {
                 if (r.Streamable == streamable)
                 {
-                    r.Flags |= 0x40000000;
+                    r.Flags |= Request.DOOMED;
                 }
             }
             // Sometimes we get a PROCESS event, but not a COMPLETE, with the COMPLETE coming next frame.
@@ -519,7 +519,7 @@ namespace StreamingVisualize.Model
                 {
                     if (r.Streamable == streamable)
                     {
-                        r.Flags |= 0x40000000;
+                        r.Flags |= Request.DOOMED;
                     }
                 }
             }
@@ -570,9 +570,9 @@ namespace StreamingVisualize.Model
             device.DeviceEvents.Add(deventry);
             device.OpenRequests[handle] = streamable;
             DeviceStreamingState state = device.StreamingState.GetStateForWriting(this);
-            // Bit 4 of the request flags is passed through to the device state; the same bit is
+            // The PRIORITY_LOAD bit of the request flags is passed through to the device state; the same bit is
             // read again when an orphaned PROCESS is applied.
-            state.AddQueued(streamable, (flags & 4) != 0, PresentFrameNumber, time);
+            state.AddQueued(streamable, (flags & Request.PRIORITY_LOAD) != 0, PresentFrameNumber, time);
 
             // The issue time is attached to the event GetLastRequest returns. Orphans are then
             // retried, because this issue may open a handle they wait on.
@@ -677,7 +677,7 @@ namespace StreamingVisualize.Model
                                         Console.WriteLine("StackTrace Ex: '{0}'", ex.StackTrace);
                                     }
 
-                                    state.AddStreaming(s, (lastEvent.Flags & 4) != 0, orphan.Frame, orphan.Time);
+                                    state.AddStreaming(s, (lastEvent.Flags & Request.PRIORITY_LOAD) != 0, orphan.Frame, orphan.Time);
                                 }
                                 break;
                             case OrphanRequest.ActionType.FINISH:

@@ -66,15 +66,14 @@ namespace StreamingVisualize.Model {
         /// </summary>
         public bool ReadHeader()
         {
-            // Same value as VersionedWriter.MAGIC_HEADER.
-            if (ReadInt() != 1398036058)
+            if (ReadInt() != VersionedWriter.MAGIC_HEADER)
             {
                 throw new System.Exception("Bad file header - is this really a StreamingVisualize(TM) file?");
             }
             this.Version = ReadInt();
-            // Accepts versions 1 through 42; 42 matches VersionedWriter.FILE_VERSION, so files
-            // newer than this build are refused.
-            if (this.Version < 1 || this.Version > 42)
+            // Accepts versions 1 through VersionedWriter.FILE_VERSION, so files newer than this
+            // build are refused.
+            if (this.Version < 1 || this.Version > VersionedWriter.FILE_VERSION)
             {
                 throw new System.Exception("Unknown file version (" + this.Version + ") - you may need to update your StreamingVisualize(TM) client.");
             }
@@ -304,7 +303,7 @@ namespace StreamingVisualize.Model {
 
         public void VerifyCheckpoint()
         {
-            if (ReadInt() != 168889505)
+            if (ReadInt() != VersionedWriter.MAGIC_CHECKPOINT)
             {
                 throw new System.Exception("Checkpoint verification failed - is the file corrupted?");
             }

@@ -216,7 +216,7 @@ namespace StreamingVisualize.View
 
 				foreach( Request req in sceneFrame.requests )
 				{
-					if( ( req.Flags & 0x40000000 ) > 0 )
+					if( ( req.Flags & Request.DOOMED ) > 0 )
 						continue;
 
 					string name = req.Streamable.GetNameAt( frame );

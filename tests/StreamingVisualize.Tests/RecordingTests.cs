@@ -50,8 +50,8 @@ namespace StreamingVisualize.Tests
 
             Scene.AddUnrequest(Rock, "far", -1, 0f);
 
-            Assert.Equal(0x40000000, Scene.GetFrame(7).requests.Single().Flags & 0x40000000);
-            Assert.Equal(0, Scene.GetFrame(2).requests.Single().Flags & 0x40000000);
+            Assert.Equal(Request.DOOMED, Scene.GetFrame(7).requests.Single().Flags & Request.DOOMED);
+            Assert.Equal(0, Scene.GetFrame(2).requests.Single().Flags & Request.DOOMED);
         }
 
         [Fact]
