@@ -54,7 +54,7 @@ namespace StreamingVisualize.Model
 		{
 			// Modules are compared by reference, so an equal but distinct Module instance counts
 			// as a different module.
-			if (Module != null && (object)streamable.Module != (object)Module)
+			if (Module != null && streamable.Module != Module)
 				return true;
 
 			string	name = streamable.CurrentName;
@@ -172,7 +172,7 @@ namespace StreamingVisualize.Model
 				{
 					for (int i = 0; i < Entities.Count; ++i)
 					{
-						if ((object)Entities[i] != (object)o.Entities[i])
+						if (Entities[i] != o.Entities[i])
 							return 1;
 					}
 
@@ -745,7 +745,7 @@ namespace StreamingVisualize.Model
 		/// </summary>
 		public void AddQueued(Streamable streamable, bool priority, int requestFrame, float requestTime)
 		{
-			StreamableEntry		e = Queued.Find((StreamableEntry	query) => (object)query.Streamable == (object)streamable);
+			StreamableEntry		e = Queued.Find((StreamableEntry	query) => query.Streamable == streamable);
 
 			if (e != null)
 			{
@@ -773,7 +773,7 @@ namespace StreamingVisualize.Model
 		/// </summary>
 		public void AddStreaming(Streamable streamable, bool priority, int requestFrame, float requestTime)
 		{
-            StreamableEntry e = Streaming.Find((StreamableEntry query) => (object)query.Streamable == (object)streamable);
+            StreamableEntry e = Streaming.Find((StreamableEntry query) => query.Streamable == streamable);
 
 			if (e != null)
 			{
@@ -797,7 +797,7 @@ namespace StreamingVisualize.Model
 
 			// Expects the streamable to be in Queued already. Find returns null otherwise, and the
 			// next line would throw NullReferenceException.
-			e = Queued.Find((StreamableEntry query) => (object)query.Streamable == (object)streamable);
+			e = Queued.Find((StreamableEntry query) => query.Streamable == streamable);
 
 			e.Finished = true;
 		}
@@ -808,7 +808,7 @@ namespace StreamingVisualize.Model
 		/// </summary>
 		public void FinishStreaming(Streamable streamable)
 		{
-            StreamableEntry e = Streaming.Find((StreamableEntry query) => (object)query.Streamable == (object)streamable);
+            StreamableEntry e = Streaming.Find((StreamableEntry query) => query.Streamable == streamable);
 
             e.Finished = true;
 		}

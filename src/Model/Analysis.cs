@@ -870,7 +870,7 @@ namespace StreamingVisualize.Model
             // With no completed loads in range, the average is 0 rather than a division by zero.
             if (requestCount > 0)
             {
-                AvgReqToLoaded[0] = (float)totalRequestWaitTime / (float)requestCount;
+                AvgReqToLoaded[0] = (float)totalRequestWaitTime / requestCount;
             }
             else { AvgReqToLoaded[0] = 0f; }
             #endregion

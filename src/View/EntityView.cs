@@ -1540,7 +1540,7 @@ namespace StreamingVisualize.View
         void ToggleTypeVisibility(int entityType, MenuItem item)
         {
             // XOR flips only this type's bit; the menu tick is then read back from the mask.
-            EntityTypesToShow ^= (uint)(1 << (int)entityType);
+            EntityTypesToShow ^= (uint)(1 << entityType);
             item.Checked = (EntityTypesToShow & (1 << entityType)) != 0;
             Refresh();
         }
@@ -1808,7 +1808,7 @@ namespace StreamingVisualize.View
         {
             if (!type.Visible)
             {
-                EntityTypesToShow = EntityTypesToShow & ~(uint)((uint)1 << entityTypeId);
+                EntityTypesToShow = EntityTypesToShow & ~((uint)1 << entityTypeId);
             }
             RecreateContextMenu();
         }

@@ -151,9 +151,9 @@ namespace StreamingVisualize.View.Components
             Menu parent = item.Parent;
             // The menu acts like a radio group: only the clicked item stays checked. Every sibling
             // must be a MenuItem.
-            foreach (var menu in parent.MenuItems)
+            foreach (MenuItem menu in parent.MenuItems)
             {
-                ((MenuItem)menu).Checked = menu == item;
+                menu.Checked = menu == item;
             }
         }
 
