@@ -45,7 +45,7 @@ namespace StreamingVisualize.Model
         Dictionary<Streamable, BadLod> CurrentLodStates = new Dictionary<Streamable, BadLod>();
         Dictionary<Streamable, StreamableEntityInfo> StreamableEntityInfos = new Dictionary<Streamable, StreamableEntityInfo>();
 
-        public List<Analysis.FrameState> FrameStates = new List<Analysis.FrameState>();
+        public List<FrameState> FrameStates = new List<FrameState>();
         public List<BadLod> BadLods;
         
         public NumberOverview DeletedScores = new NumberOverview();
@@ -221,7 +221,7 @@ namespace StreamingVisualize.Model
 
         public class FrameState
         {
-            public List<Analysis.StreamableState> Streamables;
+            public List<StreamableState> Streamables;
         }
 
         /// <summary>
@@ -614,9 +614,9 @@ namespace StreamingVisualize.Model
 
             Console.WriteLine("Looking up Streamables...");
 
-            System.Array.Clear(ChurnFrameCount, 0, this.ChurnFrameCount.Length);
-            System.Array.Clear(ChurnByLod, 0, this.ChurnByLod.Length);
-            System.Array.Clear(DoubleLoadByLod, 0, this.DoubleLoadByLod.Length);
+            Array.Clear(ChurnFrameCount, 0, this.ChurnFrameCount.Length);
+            Array.Clear(ChurnByLod, 0, this.ChurnByLod.Length);
+            Array.Clear(DoubleLoadByLod, 0, this.DoubleLoadByLod.Length);
 
             // Each streamable's event list is walked once, in frame order.
             foreach (int id in Scene.StrIndexToIndex.Keys)
@@ -879,8 +879,8 @@ namespace StreamingVisualize.Model
 
             #region Bad Lod Frame Count & MapData
 
-            System.Array.Clear(BadLodFrameCount, 0, BadLodFrameCount.Length);
-            System.Array.Clear(BadLodByLod, 0, BadLodByLod.Length);
+            Array.Clear(BadLodFrameCount, 0, BadLodFrameCount.Length);
+            Array.Clear(BadLodByLod, 0, BadLodByLod.Length);
 
             Module mapDataModule = Scene.GetModule(Scene.MapDataModuleIndex);
 

@@ -12,15 +12,15 @@ namespace StreamingVisualize.View
 	{
 		/* default implementation - lets views override only what's convenient*/
 		public virtual void SetToFrame(int frameNumber) { }
-		public virtual void OnDeviceChanged(int deviceIndex, StreamingVisualize.Model.Device device) { }
+		public virtual void OnDeviceChanged(int deviceIndex, Device device) { }
 		public virtual void OnSelectStreamable(Streamable streamable) { }
 		public virtual void ClientInfoUpdated() { }
 		public virtual void OnNewFrame(int frameNumber) { }
-		public virtual void OnNewEntityType(int entityTypeId, StreamingVisualize.Model.EntityType type) { }
+		public virtual void OnNewEntityType(int entityTypeId, EntityType type) { }
 		public virtual void OnConnectionLost() { }
 
 		// called when connection is established
-		public virtual void Register(MainController controller, StreamingVisualize.Model.Scene scene) { }
+		public virtual void Register(MainController controller, Scene scene) { }
 		public virtual void OnFilterChanged() { }
 		public virtual void OnFrameRangeChanged(int firstFrame, int lastFrame) { }
 		public virtual void OnSelectEntity(Entity entity) { }

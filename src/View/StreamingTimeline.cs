@@ -136,7 +136,7 @@ namespace StreamingVisualize.View
 			int first = Scene.SelectedFirstFrame;
 			int last = Scene.SelectedLastFrame;
 
-			System.Text.StringBuilder output = new System.Text.StringBuilder( 65536 );
+			StringBuilder output = new StringBuilder( 65536 );
 			output.Append( "Frame\tTime\tDevice\tFile\tEvent\n" );
 
 			for( int i = 0; i < Scene.maxDeviceIndex; i++ )
@@ -169,8 +169,8 @@ namespace StreamingVisualize.View
 				}
 			}
 
-			System.Windows.Forms.Clipboard.SetText( output.ToString() );
-			System.Windows.Forms.MessageBox.Show( "Requests copied to clipboard. You can paste it into Excel." );
+			Clipboard.SetText( output.ToString() );
+			MessageBox.Show( "Requests copied to clipboard. You can paste it into Excel." );
 		}
 
 		private void DumpRequestsByModule()
@@ -179,7 +179,7 @@ namespace StreamingVisualize.View
 			int first = Scene.SelectedFirstFrame;
 			int last = Scene.SelectedLastFrame;
 
-			System.Text.StringBuilder output = new System.Text.StringBuilder( 65536 );
+			StringBuilder output = new StringBuilder( 65536 );
 			output.Append( "Frame\tLength\t" );
 			for( int i = 0; i < Scene.maxModuleIndex; i++ )
 			{
@@ -316,8 +316,8 @@ namespace StreamingVisualize.View
 				}
 			}
 
-			System.Windows.Forms.Clipboard.SetText( output.ToString() );
-			System.Windows.Forms.MessageBox.Show( "Requests copied to clipboard. You can paste it into Excel." );
+			Clipboard.SetText( output.ToString() );
+			MessageBox.Show( "Requests copied to clipboard. You can paste it into Excel." );
 		}
 
 		private void RecreateContextMenu()
@@ -411,7 +411,7 @@ namespace StreamingVisualize.View
 			// Priority bars get a red rim 2 px above and below.
 			if( prio )
 				g.FillRectangle( PrioReqBrush, xPos, yPos - 2, width, BarHeight + 4 );
-			g.FillRectangle( brush, xPos, yPos, width, StreamingVisualize.View.StreamingTimeline.BarHeight );
+			g.FillRectangle( brush, xPos, yPos, width, BarHeight );
 			g.DrawRectangle( RectangleBorder, xPos, yPos, width, BarHeight );
 			// Labels are drawn only on bars wider than 30 px, inset 2 px.
 			if( width > 30 )
@@ -500,7 +500,7 @@ namespace StreamingVisualize.View
 
 					if( startTime <= mouseSecond && mouseSecond <= endTime )
 					{
-						if( LastMouseY >= yPos && LastMouseY < yPos + StreamingVisualize.View.StreamingTimeline.BarHeight )
+						if( LastMouseY >= yPos && LastMouseY < yPos + BarHeight )
 						{
 							HoverStreamable = realStreamable;
 
@@ -567,7 +567,7 @@ namespace StreamingVisualize.View
 
 					RenderBar( g, startTime, endTime, yPos, GetBrushFromHandle( ev.Handle ), ev.Streamable.GetNameAt( ev.Frame ), false );
 					if( startTime <= mouseSecond && mouseSecond <= endTime )
-						if( LastMouseY >= yPos && LastMouseY < yPos + StreamingVisualize.View.StreamingTimeline.BarHeight )
+						if( LastMouseY >= yPos && LastMouseY < yPos + BarHeight )
 						{
 							HoverStreamable = ev.Streamable;
 							toolTipText.Append( string.Format( "{0}: {1}\n", ev.Action, ev.Streamable.GetNameAt( ev.Frame ) ) );
@@ -581,7 +581,7 @@ namespace StreamingVisualize.View
 			// Draw main thread
 			for( int pass = 0; pass < 2; ++pass )
 			{
-				yPos += StreamingVisualize.View.StreamingTimeline.BarHeight + StreamingVisualize.View.StreamingTimeline.Spacing;
+				yPos += BarHeight + Spacing;
 				evId = GetFirstEvent( device, firstEvId, DeviceEvent.LayerType.MAIN );
 				XRenderLimit = -1000;
 				if( evId != -1 )
@@ -625,7 +625,7 @@ namespace StreamingVisualize.View
 
 						RenderBar( g, startTime, endTime, yPos, GetBrushFromHandle( ev.Handle ), label, false );
 						if( startTime <= mouseSecond && mouseSecond <= endTime )
-							if( LastMouseY >= yPos && LastMouseY < yPos + StreamingVisualize.View.StreamingTimeline.BarHeight )
+							if( LastMouseY >= yPos && LastMouseY < yPos + BarHeight )
 							{
 								if( ev.Streamable != null )
 								{
@@ -734,7 +734,7 @@ namespace StreamingVisualize.View
 					if( device != null )
 					{
 						RenderDevice( e.Graphics, device, yPos, Scroller.Top, text );
-						yPos += ( StreamingVisualize.View.StreamingTimeline.BarHeight + StreamingVisualize.View.StreamingTimeline.Spacing ) * 4;
+						yPos += ( BarHeight + Spacing ) * 4;
 					}
 				}
 
