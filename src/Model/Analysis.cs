@@ -350,12 +350,12 @@ namespace StreamingVisualize.Model
                     if ((request.Flags & Request.DOOMED) == 0)
                     {
                         Streamable streamable = request.Streamable;
-                        StreamableState state2;
-                        if (!this.CurrentStates.TryGetValue(streamable, out state2))
+                        StreamableState streamableState;
+                        if (!this.CurrentStates.TryGetValue(streamable, out streamableState))
                         {
-                            state2 = new StreamableState();
-                            state2.Streamable = streamable;
-                            state2.FrameRequested = frameNumber;
+                            streamableState = new StreamableState();
+                            streamableState.Streamable = streamable;
+                            streamableState.FrameRequested = frameNumber;
                         }
                     }
                 }
@@ -466,50 +466,50 @@ namespace StreamingVisualize.Model
 
                         if (nextTime != lastTime && lastStreamable != null)
                         {
-                            int Frame = (device.DeviceEvents[eventIndex].Frame);
-                            Console.WriteLine("{0:F} Idle time between {1:F} and {2:F}, cumulative {3:F}, between {4} and {5}", (nextTime - lastTime), lastTime, nextTime, (IdleTime[deviceIndex + 1]), lastStreamable.GetNameAt(Frame), streamable.GetNameAt(Frame));
+                            int readFrame = device.DeviceEvents[eventIndex].Frame;
+                            Console.WriteLine("{0:F} Idle time between {1:F} and {2:F}, cumulative {3:F}, between {4} and {5}", (nextTime - lastTime), lastTime, nextTime, (IdleTime[deviceIndex + 1]), lastStreamable.GetNameAt(readFrame), streamable.GetNameAt(readFrame));
                         }
 
                         lastStreamable = streamable;
 
-                        var RscEventHistory = streamable.Events;
-                        int historySize = RscEventHistory.Count;
+                        var events = streamable.Events;
+                        int historySize = events.Count;
                         // fetch associated LoadTime from RscEvent, but fallback in case it's missing
-                        float previousLoadTime = -1.0f;
+                        float loadEndTime = -1.0f;
 
 
-                        // The stream ends at the LoadTime of the RequestGranted event whose
+                        // The stream ends at the LoadTime of the REQUEST event whose
                         // ProcessTime equals this READ's time. This is an exact float match, so
                         // both times must be recorded with the same value.
                         for (int j = 0; j < historySize; j++)
                         {
-                            if (RscEventHistory[j].Action == RscEvent.ActionType.REQUEST && RscEventHistory[j].ProcessTime == nextTime)
+                            if (events[j].Action == RscEvent.ActionType.REQUEST && events[j].ProcessTime == nextTime)
                             {
-                                previousLoadTime = RscEventHistory[j].LoadTime;
+                                loadEndTime = events[j].LoadTime;
                                 break;
                             }
                         }
 
                         // then we need to find the next READ, or use the Load Time we found
                         eventIndex++;
-                        int eventIndex2 = eventIndex;
-                        while (eventIndex2 < eventCount && device.DeviceEvents[eventIndex2].Time < WallclockEnd && device.DeviceEvents[eventIndex2].Action != DeviceEvent.ActionType.READ) eventIndex2++;
+                        int nextReadIndex = eventIndex;
+                        while (nextReadIndex < eventCount && device.DeviceEvents[nextReadIndex].Time < WallclockEnd && device.DeviceEvents[nextReadIndex].Action != DeviceEvent.ActionType.READ) nextReadIndex++;
 
                         // If another READ starts on this device before that LoadTime, or no
                         // LoadTime was found, the stream ends there instead. This keeps busy spans
                         // on one device from overlapping.
-                        if (eventIndex2 < eventCount && device.DeviceEvents[eventIndex2].Time < WallclockEnd && device.DeviceEvents[eventIndex2].Action == DeviceEvent.ActionType.READ)
+                        if (nextReadIndex < eventCount && device.DeviceEvents[nextReadIndex].Time < WallclockEnd && device.DeviceEvents[nextReadIndex].Action == DeviceEvent.ActionType.READ)
                         {
-                            if (previousLoadTime == -1.0f || device.DeviceEvents[eventIndex2].Time < previousLoadTime)
+                            if (loadEndTime == -1.0f || device.DeviceEvents[nextReadIndex].Time < loadEndTime)
                             {
-                                previousLoadTime = device.DeviceEvents[eventIndex2].Time;
+                                loadEndTime = device.DeviceEvents[nextReadIndex].Time;
                             }
                             // but we can choose from READ or Estimated LoadTime
                         }
 
                         // With a READ at 2.0 and a LoadTime of 2.5, 0.5 is added to the module and
                         // LOD totals.
-                        float streamTime = previousLoadTime - nextTime;
+                        float streamTime = loadEndTime - nextTime;
 
 
                         // As in the request counts above, a file of no module counts toward no module.
@@ -528,7 +528,7 @@ namespace StreamingVisualize.Model
                         }
 
                         // The next idle gap starts where this stream ended, not where it started.
-                        lastTime = previousLoadTime;
+                        lastTime = loadEndTime;
                     }
                 }
             }
@@ -558,16 +558,16 @@ namespace StreamingVisualize.Model
 
                     int states = entity.NewHistory.StateCount;
                     // Clamped to FirstFrame so the WasVisible index never goes negative.
-                    int state_loaded_frame = Math.Max(entityState.Frame, FirstFrame);
+                    int stateStartFrame = Math.Max(entityState.Frame, FirstFrame);
                     while (++entityStateIndex < states)
                     {
-                        Entity.NewState history_state = entity.NewHistory.GetStateByIndex(entityStateIndex);
+                        Entity.NewState nextState = entity.NewHistory.GetStateByIndex(entityStateIndex);
 
                         if (entityState.IsVisible(Scene) && info != null)
                         {
                             // Marks frames up to the next state's frame (exclusive), capped at
                             // LastFrame, while the current state is visible.
-                            for (int f = Math.Min(history_state.Frame, LastFrame), sF = state_loaded_frame; sF < f; ++sF)
+                            for (int f = Math.Min(nextState.Frame, LastFrame), sF = stateStartFrame; sF < f; ++sF)
                             {
                                 info.WasVisible[sF - FirstFrame] = true;
                             }
@@ -575,9 +575,9 @@ namespace StreamingVisualize.Model
 
                         // When the entity switches streamable, the next visibility marks go to the
                         // new streamable's array. A null streamable stops the marking.
-                        if (history_state.Streamable != currentStreamable)
+                        if (nextState.Streamable != currentStreamable)
                         {
-                            currentStreamable = history_state.Streamable;
+                            currentStreamable = nextState.Streamable;
                             if (currentStreamable != null)
                             {
                                 if (!StreamableEntityInfos.TryGetValue(currentStreamable, out info))
@@ -593,15 +593,15 @@ namespace StreamingVisualize.Model
                                 info = null;
                             }
                         }
-                        entityState = history_state;
-                        state_loaded_frame = history_state.Frame;
+                        entityState = nextState;
+                        stateStartFrame = nextState.Frame;
                     }
 
                     // The final state has no successor, so it is marked up to LastFrame
                     // (exclusive).
                     if (entityState.IsVisible(Scene) && info != null)
                     {
-                        for (int dF = state_loaded_frame; dF < LastFrame; ++dF)
+                        for (int dF = stateStartFrame; dF < LastFrame; ++dF)
                         {
                             info.WasVisible[dF - FirstFrame] = true;
                         }
@@ -624,27 +624,26 @@ namespace StreamingVisualize.Model
                 Streamable streamable = Scene.GetStreamable(id);
                 if (streamable != null)
                 {
-                    // This holds the number of events, not the history itself.
-                    int RscEventHistory = streamable.Events.Count;
-                    int joiningFrameId = -1;
-                    int preUnloadFrameId = -1;
-                    int lastStatusId = -1;
+                    int eventCount = streamable.Events.Count;
+                    int loadedFrame = -1;
+                    int requestedFrame = -1;
+                    int unloadedFrame = -1;
                     string lastUnloadContext = "";
                     Streamable.Status lastStatus = Streamable.Status.NOTLOADED;
 
-                    for (int j = 0; j < RscEventHistory; j++)
+                    for (int j = 0; j < eventCount; j++)
                     {
                         RscEvent evt = streamable.Events[j];
 
                         // Holds the frame of the first LoadRequested since the last Unloaded, so
                         // repeated requests keep the earliest frame.
-                        if (preUnloadFrameId == -1 && evt.Action == RscEvent.ActionType.LoadRequested)
+                        if (requestedFrame == -1 && evt.Action == RscEvent.ActionType.LoadRequested)
                         {
-                            preUnloadFrameId = evt.FrameNumber;
+                            requestedFrame = evt.FrameNumber;
                         }
-                        else if (preUnloadFrameId != -1 && evt.Action == RscEvent.ActionType.Unloaded)
+                        else if (requestedFrame != -1 && evt.Action == RscEvent.ActionType.Unloaded)
                         {
-                            preUnloadFrameId = -1;
+                            requestedFrame = -1;
                         }
 
                         // These two tallies run before the frame-range check, so they cover the
@@ -674,30 +673,30 @@ namespace StreamingVisualize.Model
                         Streamable.Status changeType = evt.GetStatusChange();
                         if (changeType == Streamable.Status.LOADED)
                         {
-                            joiningFrameId = evt.FrameNumber;
+                            loadedFrame = evt.FrameNumber;
 
                             #region Request Processing
 
                             // A request in frame 100 that loads in frame 106 adds 6 frames of
                             // wait.
-                            totalRequestWaitTime += joiningFrameId - preUnloadFrameId;
+                            totalRequestWaitTime += loadedFrame - requestedFrame;
                             requestCount++;
 
-                            preUnloadFrameId = -1;
+                            requestedFrame = -1;
 
                             #endregion
 
                             #region Doubleload
                             // Double Loads / Churn
 
-                            if (lastStatusId != -1 && joiningFrameId - lastStatusId < 5000)
+                            if (unloadedFrame != -1 && loadedFrame - unloadedFrame < 5000)
                             {
                                 // A reload within 5000 frames of an unload from LOADED or LOADING
                                 // counts as a double load.
                                 Churn churn = new Churn();
                                 churn.Streamable = streamable;
-                                churn.LoadFrame = joiningFrameId;
-                                churn.UnloadFrame = lastStatusId;
+                                churn.LoadFrame = loadedFrame;
+                                churn.UnloadFrame = unloadedFrame;
                                 churn.LoadContext = "";
                                 churn.UnloadContext = lastUnloadContext;
 
@@ -713,9 +712,9 @@ namespace StreamingVisualize.Model
                                     }
                                 }
 
-                                int timeSpan = joiningFrameId - lastStatusId;
+                                int timeSpan = loadedFrame - unloadedFrame;
                                 int spanIndex = GetFrameRangeIndex(DoubleLoadFrameRanges, timeSpan);
-                                int lodTypeId = streamable.IdentityHistory.GetStateAt(joiningFrameId).LodTypeId;
+                                int lodTypeId = streamable.IdentityHistory.GetStateAt(loadedFrame).LodTypeId;
                                 if (lodTypeId != -1)
                                 {
                                     DoubleLoadByLod[lodTypeId, spanIndex]++;
@@ -726,47 +725,47 @@ namespace StreamingVisualize.Model
                             #endregion 
 
                             // Cleared so that each unload pairs with at most one later reload.
-                            lastStatusId = -1;
+                            unloadedFrame = -1;
 
                             #region UnusedArchetypes
                             StreamableEntityInfo info;
                             if (StreamableEntityInfos.TryGetValue(streamable, out info))
                             {
-                                bool[] was = info.WasVisible;
+                                bool[] wasVisible = info.WasVisible;
                                 // Loaded in a frame where no entity using it was visible.
-                                if (!was[evt.FrameNumber - FirstFrame])
+                                if (!wasVisible[evt.FrameNumber - FirstFrame])
                                 {
                                     UnusedArchetype archetype = new UnusedArchetype();
                                     archetype.Streamable = streamable;
                                     archetype.StreamedFrameNumber = evt.FrameNumber;
-                                    int dependentFrame = -1;
+                                    int usedFrame = -1;
                                     // Finds the first later frame in the range where it became
                                     // visible.
                                     for (int i = evt.FrameNumber - FirstFrame; i < LastFrame - FirstFrame; ++i)
                                     {
-                                        if (was[i])
+                                        if (wasVisible[i])
                                         {
-                                            dependentFrame = i + FirstFrame;
+                                            usedFrame = i + FirstFrame;
                                             break;
                                         }
                                     }
 
-                                    if (dependentFrame != -1)
+                                    if (usedFrame != -1)
                                     {
                                         // If the streamable unloads or unregisters before that
                                         // frame, the load was never used while resident, so
-                                        // dependentFrame goes back to -1.
-                                        for (int i = j + 1; i < RscEventHistory; ++i)
+                                        // usedFrame goes back to -1.
+                                        for (int i = j + 1; i < eventCount; ++i)
                                         {
                                             RscEvent streamEvent = streamable.Events[i];
-                                            if (streamEvent.FrameNumber >= dependentFrame)
+                                            if (streamEvent.FrameNumber >= usedFrame)
                                                 break;
 
                                             Streamable.Status status = streamEvent.GetStatusChange();
 
                                             if (status == Streamable.Status.UNREGISTERED || status == Streamable.Status.NOTLOADED)
                                             {
-                                                dependentFrame = -1;
+                                                usedFrame = -1;
                                                 break;
                                             }
                                         }
@@ -777,17 +776,17 @@ namespace StreamingVisualize.Model
                                     // it is dependency-driven.
                                     for (int i = j - 1; i >= 0; --i)
                                     {
-                                        RscEvent stuff = streamable.Events[i];
-                                        if (stuff.Action == RscEvent.ActionType.REQUEST)
+                                        RscEvent requestEvent = streamable.Events[i];
+                                        if (requestEvent.Action == RscEvent.ActionType.REQUEST)
                                         {
-                                            context = stuff.Context;
+                                            context = requestEvent.Context;
                                             break;
                                         }
                                     }
 
-                                    archetype.LodType = Scene.GetLodType(streamable.IdentityHistory.GetStateAt(joiningFrameId).LodTypeId);
+                                    archetype.LodType = Scene.GetLodType(streamable.IdentityHistory.GetStateAt(loadedFrame).LodTypeId);
                                     archetype.Context = context;
-                                    archetype.UsedFrameNumber = dependentFrame;
+                                    archetype.UsedFrameNumber = usedFrame;
 
                                     UnusedArchetypes.Add(archetype);
                                 }
@@ -806,19 +805,19 @@ namespace StreamingVisualize.Model
                             // states neither arm the double-load check nor close a churn.
                             if (lastStatus == Streamable.Status.LOADED || lastStatus == Streamable.Status.LOADING)
                             {
-                                lastStatusId = evt.FrameNumber;
+                                unloadedFrame = evt.FrameNumber;
 
                                 #region Churn
                                 // churn
-                                if (joiningFrameId != -1)
+                                if (loadedFrame != -1)
                                 {
-                                    int timeSpan = evt.FrameNumber - joiningFrameId;
+                                    int timeSpan = evt.FrameNumber - loadedFrame;
                                     // Unloading within 100 frames of loading counts as a churn.
                                     if (timeSpan < 100)
                                     {
                                         Churn churn = new Churn();
                                         churn.Streamable = streamable;
-                                        churn.LoadFrame = joiningFrameId;
+                                        churn.LoadFrame = loadedFrame;
                                         churn.UnloadFrame = evt.FrameNumber;
                                         churn.LoadContext = "";
                                         churn.UnloadContext = "";
@@ -842,7 +841,7 @@ namespace StreamingVisualize.Model
 
                                         int timeSpanBucketIndex = GetFrameRangeIndex(ChurnFrameRanges, timeSpan);
                                         ChurnFrameCount[Math.Min(timeSpan, ChurnFrameCount.Length)]++;
-                                        int lodTypeId = streamable.IdentityHistory.GetStateAt(joiningFrameId).LodTypeId;
+                                        int lodTypeId = streamable.IdentityHistory.GetStateAt(loadedFrame).LodTypeId;
                                         if (lodTypeId != -1)
                                         {
                                             ChurnByLod[lodTypeId, timeSpanBucketIndex]++;
@@ -850,7 +849,7 @@ namespace StreamingVisualize.Model
                                         Churns.Add(churn);
                                     }
                                     // Cleared so that each load pairs with at most one unload.
-                                    joiningFrameId = -1;
+                                    loadedFrame = -1;
                                 }
                                 #endregion
                             }
@@ -892,12 +891,10 @@ namespace StreamingVisualize.Model
 
                 // Residency is measured from the first bad frame. If it never becomes resident,
                 // the first bad frame itself is used.
-                int Visible = streamable.GetFrameBecameOrWillBeResident(badLod.FirstFrame);
+                int residentFrame = streamable.GetFrameBecameOrWillBeResident(badLod.FirstFrame);
 
-                if (Visible == -1)
-                    Visible = badLod.FirstFrame;
-
-                int PlayalbleOpen = Visible;
+                if (residentFrame == -1)
+                    residentFrame = badLod.FirstFrame;
 
                 Streamable.Identity entityIdentity = streamable.IdentityHistory.GetStateAt(badLod.FirstFrame);
                 Streamable closestMapData = null;
@@ -908,7 +905,7 @@ namespace StreamingVisualize.Model
                 {
                     if (dependency.Module == mapDataModule)
                     {
-                        int newLastFrame = dependency.GetFrameBecameOrWasResident(PlayalbleOpen);
+                        int newLastFrame = dependency.GetFrameBecameOrWasResident(residentFrame);
                         if (newLastFrame > lastFrame || newLastFrame == -1)
                         {
                             lastFrame = newLastFrame;
@@ -923,16 +920,16 @@ namespace StreamingVisualize.Model
 
                 // The span is LastFrame minus FirstFrame, so a one-frame bad LOD counts as 0.
                 // Frames 10..12 give 2, which lands in the "Very Short" bucket (< 3).
-                int badlodmodeledframe = badLod.LastFrame - badLod.FirstFrame;
+                int badLodSpan = badLod.LastFrame - badLod.FirstFrame;
                 // Clamped to the last histogram slot (127). Spans that large always fall in the
                 // last range bucket anyway.
-                badlodmodeledframe = Math.Min(badlodmodeledframe, BadLodFrameCount.Length - 1);
-                BadLodFrameCount[badlodmodeledframe]++;
+                badLodSpan = Math.Min(badLodSpan, BadLodFrameCount.Length - 1);
+                BadLodFrameCount[badLodSpan]++;
                 int entityLodTypeId = streamable.IdentityHistory.GetStateAt(badLod.FirstFrame).LodTypeId;
 
                 if (entityLodTypeId != -1)
                 {
-                    int spanIndex = GetFrameRangeIndex(BadLodFrameRanges, badlodmodeledframe);
+                    int spanIndex = GetFrameRangeIndex(BadLodFrameRanges, badLodSpan);
                     BadLodByLod[entityLodTypeId, spanIndex]++;
                 }
             }

@@ -455,7 +455,7 @@ namespace StreamingVisualize.Model
                 streamable.Events[evMax - 3].FrameNumber == lastFrameNum)
             {
                 streamable.Events.RemoveRange(evMax - 3, 3);
-                // Entities that recorded the drop as UNLOADED are put back to LOADREQUESTED to
+                // Entities that recorded the drop as NOTLOADED are put back to LOADREQUESTED to
                 // match the removed events. This edits their present state in place and writes no
                 // new history state.
                 foreach (Entity e in streamable.Entities)
@@ -526,7 +526,7 @@ namespace StreamingVisualize.Model
         }
 
         /// <summary>
-        /// Status values other than UNLOADED, LOADED and LOADREQUESTED are logged as Loading, while
+        /// Status values other than NOTLOADED, LOADED and LOADREQUESTED are logged as Loading, while
         /// the history receives the raw status.
         /// </summary>
         public void AddStatusChange(int strIndex, int newStatus)

@@ -275,20 +275,20 @@ namespace StreamingVisualize.Model
                 // streamables whose VirtSize and PhysSize are both 0.
                 bool wasTrying = prev == Status.LOADREQUESTED || prev == Status.LOADING;
                 bool nowTrying = status == Status.LOADREQUESTED || status == Status.LOADING;
-                bool is0guess = VirtSize > 0 || PhysSize > 0;
+                bool hasSize = VirtSize > 0 || PhysSize > 0;
 
                 if (wasTrying != nowTrying)
                 {
                     if (nowTrying)
                     {
                         ++scene.GetPresentFrame().Reqs;
-                        if (!is0guess)
+                        if (!hasSize)
                             ++scene.GetPresentFrame().RealReqs;
                     }
                     else
                     {
                         --scene.GetPresentFrame().Reqs;
-                        if (!is0guess)
+                        if (!hasSize)
                             --scene.GetPresentFrame().RealReqs;
                     }
                 }
