@@ -489,14 +489,14 @@ namespace StreamingVisualize.View
 
             // Separately from the wedge, draws a 100-unit line from the streaming camera along its
             // direction.
-            int camDirX, camDirY;
+            int streamCamX, streamCamY;
             float camDirToX = streamCamPos.X + streamCamDir.X * 100.0f;
             float camDirToY = streamCamPos.Y + streamCamDir.Y * 100.0f;
-            int streamCamLeftX, streamCamLeftY;
+            int camDirEndX, camDirEndY;
 
-            ConvertTo2D(streamCamPos, out camDirX, out camDirY);
-            ConvertTo2D(camDirToX, camDirToY, out streamCamLeftX, out streamCamLeftY);
-            g.DrawLine(pen, camDirX, camDirY, streamCamLeftX, streamCamLeftY);
+            ConvertTo2D(streamCamPos, out streamCamX, out streamCamY);
+            ConvertTo2D(camDirToX, camDirToY, out camDirEndX, out camDirEndY);
+            g.DrawLine(pen, streamCamX, streamCamY, camDirEndX, camDirEndY);
         }
 
         void DrawFrustum(Graphics g, Frame frame)
@@ -1079,12 +1079,12 @@ namespace StreamingVisualize.View
         {
             switch (e.KeyCode)
             {
-                case Keys.Prior:
+                case Keys.PageUp:
                 case Keys.Add:
                     // Keyboard zoom uses the same 10% steps as the wheel.
                     MapScale *= 1.1f;
                     break;
-                case Keys.Next:
+                case Keys.PageDown:
                 case Keys.Subtract:
                     MapScale *= 0.9f;
                     break;
@@ -1189,7 +1189,7 @@ namespace StreamingVisualize.View
         /// </summary>
         MapData FindBestImap(int x, int y)
         {
-            float minDist = 999999;
+            float minSize = 999999;
             MapData foundMapData = null;
             foreach (int mapIndex in Scene.MapDatas.Keys)
             {
@@ -1198,9 +1198,9 @@ namespace StreamingVisualize.View
                 {
                     float boundingBoxSize = mapData.GetBoundingBoxSize();
 
-                    if (boundingBoxSize > 0 && boundingBoxSize < minDist)
+                    if (boundingBoxSize > 0 && boundingBoxSize < minSize)
                     {
-                        minDist = boundingBoxSize;
+                        minSize = boundingBoxSize;
                         foundMapData = mapData;
                     }
                 }
@@ -1210,7 +1210,7 @@ namespace StreamingVisualize.View
 
         Cullbox FindBestCullbox(int x, int y)
         {
-            float minDist = 999999;
+            float minSize = 999999;
             Cullbox found = null;
             foreach (Cullbox cullbox in Scene.Cullboxes)
             {
@@ -1218,9 +1218,9 @@ namespace StreamingVisualize.View
                 {
                     float boundingBoxSize = cullbox.GetBoundingBoxSize();
 
-                    if (boundingBoxSize > 0 && boundingBoxSize < minDist)
+                    if (boundingBoxSize > 0 && boundingBoxSize < minSize)
                     {
-                        minDist = boundingBoxSize;
+                        minSize = boundingBoxSize;
                         found = cullbox;
                     }
                 }
@@ -1247,10 +1247,10 @@ namespace StreamingVisualize.View
             // Same two-slot scheme as FindClosestEntity. Slot 0 also takes LOD problems, and the
             // smallest bounding box wins, so inner objects beat the larger ones around them.
             // Zero-size boxes are skipped.
-            float[] distTable = new float[2];
+            float[] sizeTable = new float[2];
             Entity[] entityTable = new Entity[2];
-            for (int i = 0; i < distTable.Length; i++)
-                distTable[i] = 999999.0f;
+            for (int i = 0; i < sizeTable.Length; i++)
+                sizeTable[i] = 999999.0f;
             Array.Clear(entityTable, 0, entityTable.Length);
 
             for (int i = 0; i < numEntities; i++)
@@ -1265,9 +1265,9 @@ namespace StreamingVisualize.View
                     || (entity.CurrentState.LoadedState != Streamable.Status.LOADED && entity.CurrentState.IsVisible(Scene)))
                         index = 0;
 
-                    if (boundingBoxSize > 0 && boundingBoxSize < distTable[index])
+                    if (boundingBoxSize > 0 && boundingBoxSize < sizeTable[index])
                     {
-                        distTable[index] = boundingBoxSize;
+                        sizeTable[index] = boundingBoxSize;
                         entityTable[index] = entity;
                     }
                 }
@@ -1458,15 +1458,15 @@ namespace StreamingVisualize.View
                 // Moves the view centre to screen space, shifts it against the mouse delta and
                 // converts back, so the map follows the cursor. Example: dragging 10 px right at
                 // MapScale 2 moves CenterX 5 world units left.
-                int cameraPosX, cameraPosY;
-                ConvertTo2D(CenterX, CenterY, out cameraPosX, out cameraPosY);
-                cameraPosX -= dragXDelta;
-                cameraPosY -= dragYDelta;
-                float deltaX, deltaY;
-                ConvertTo3D(cameraPosX, cameraPosY, out deltaX, out deltaY);
+                int centerScreenX, centerScreenY;
+                ConvertTo2D(CenterX, CenterY, out centerScreenX, out centerScreenY);
+                centerScreenX -= dragXDelta;
+                centerScreenY -= dragYDelta;
+                float newCenterX, newCenterY;
+                ConvertTo3D(centerScreenX, centerScreenY, out newCenterX, out newCenterY);
 
-                CenterX = deltaX;
-                CenterY = deltaY;
+                CenterX = newCenterX;
+                CenterY = newCenterY;
                 lastDragX = e.X;
                 lastDragY = e.Y;
 

@@ -32,7 +32,7 @@ namespace StreamingVisualize.View.Components
         /// the saved default are shared by every caller of GetInstance.
         /// </summary>
         private static BackgroundMap Instance = new BackgroundMap();
-        private string DefaultMapFile = "gta5_Normal";
+        private string DefaultMapName = "gta5_Normal";
         private MapOption DefaultMap = null;
         List<MapOption> Maps = new List<MapOption>();
 
@@ -41,13 +41,13 @@ namespace StreamingVisualize.View.Components
             // Without a stored value, the built-in default name is kept.
             if (Properties.Settings.Default.DefaultMapBg != null)
             {
-                DefaultMapFile = Properties.Settings.Default.DefaultMapBg;
+                DefaultMapName = Properties.Settings.Default.DefaultMapBg;
             }
         }
 
         public void SaveSetting()
         {
-            Properties.Settings.Default["DefaultMapBg"] = DefaultMapFile;
+            Properties.Settings.Default["DefaultMapBg"] = DefaultMapName;
             Properties.Settings.Default.Save();
         }
 
@@ -113,7 +113,7 @@ namespace StreamingVisualize.View.Components
                             // The saved setting holds a base name, matched case-insensitively. If
                             // two files share a base name, the first one listed becomes the
                             // default. With no match, DefaultMap stays null.
-                            if (DefaultMap == null && DefaultMapFile.Equals(option.MapName, StringComparison.CurrentCultureIgnoreCase))
+                            if (DefaultMap == null && DefaultMapName.Equals(option.MapName, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 DefaultMap = option;
                             }
@@ -142,7 +142,7 @@ namespace StreamingVisualize.View.Components
         {
             // The name is saved before the image loads. If the Bitmap constructor throws, the
             // choice stays saved but the callback and check marks are not updated.
-            DefaultMapFile = mapOption.MapName;
+            DefaultMapName = mapOption.MapName;
             SaveSetting();
 
             mapOption.LoadBitmap();
