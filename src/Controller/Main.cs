@@ -117,10 +117,10 @@ namespace StreamingVisualize.Controller
             this.Views.Remove(controller);
         }
 
-        public void OnNewEntityType(int entityType, Model.EntityType type)
+        public void OnNewEntityType(int entityTypeId, Model.EntityType type)
         {
             foreach (View.IViewController controller in this.Views)
-                controller.OnNewEntityType(entityType, type);
+                controller.OnNewEntityType(entityTypeId, type);
         }
 
         public void OnNewFrame(int frameNumber)
@@ -239,8 +239,7 @@ namespace StreamingVisualize.Controller
                 this.CameraChanged = true;
             }
 
-            ChangeCameraJob job = new ChangeCameraJob();
-            Jobs.Add(job);
+            Jobs.Add(new ChangeCameraJob());
         }
 
         public void SelectEntity(int guid, string mapData, string modelName)
@@ -253,8 +252,7 @@ namespace StreamingVisualize.Controller
                 this.SelectedEntityChanged = true;
             }
 
-            SelectEntityJob job = new SelectEntityJob();
-            Jobs.Add(job);
+            Jobs.Add(new SelectEntityJob());
         }
 
         private interface Job

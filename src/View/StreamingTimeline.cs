@@ -71,9 +71,8 @@ namespace StreamingVisualize.View
 		{
 			if (!ChangingSelection)
 			{
-				float t = Scene.GetFrame(frameNumber).Time;
 				// The chosen frame's start becomes the left edge of the view.
-				Offset = t;
+				Offset = Scene.GetFrame(frameNumber).Time;
 				UpdateScrollbar();
 				UpdateScrollbarPos();
 
@@ -157,12 +156,12 @@ namespace StreamingVisualize.View
 
 					while( evId < maxEvents && device.DeviceEvents[evId].Frame < last )
 					{
-						DeviceEvent dev = device.DeviceEvents[evId];
+						DeviceEvent ev = device.DeviceEvents[evId];
 						// Marker rows leave the Device and File columns empty.
-						if( dev.Action == DeviceEvent.ActionType.MARKER )
-							output.Append( string.Format( "{0}\t{1:F3}\t\t\t{2}\n", dev.Frame, dev.Time, dev.Marker ) );
-						else if( dev.Action == DeviceEvent.ActionType.READ )
-							output.Append( string.Format( "{0}\t{1:F3}\t{2}\t{3}\n", dev.Frame, dev.Time, device.Name, dev.Streamable.GetNameAt( dev.Frame ) ) );
+						if( ev.Action == DeviceEvent.ActionType.MARKER )
+							output.Append( string.Format( "{0}\t{1:F3}\t\t\t{2}\n", ev.Frame, ev.Time, ev.Marker ) );
+						else if( ev.Action == DeviceEvent.ActionType.READ )
+							output.Append( string.Format( "{0}\t{1:F3}\t{2}\t{3}\n", ev.Frame, ev.Time, device.Name, ev.Streamable.GetNameAt( ev.Frame ) ) );
 						evId++;
 					}
 					break;
@@ -241,9 +240,9 @@ namespace StreamingVisualize.View
 				}
 
 				output.Append( string.Format( "{0}\t{1:F}\t", frame, duration ) );
-				foreach( int mod in counts )
+				foreach( int count in counts )
 				{
-					output.Append( string.Format( "{0}\t", mod ) );
+					output.Append( string.Format( "{0}\t", count ) );
 				}
 				output.Append( "\r\n" );
 
@@ -262,10 +261,9 @@ namespace StreamingVisualize.View
 			if( total > 0 )
 			{
 				output.Append( "\r\nPCT %\t \t" );
-				float floatTotal = total;
 				foreach( int v in moduleTotals )
 				{
-					output.Append( string.Format( "{0:F2}%\t", v * 100.0f / floatTotal ) );
+					output.Append( string.Format( "{0:F2}%\t", v * 100.0f / total ) );
 				}
 			}
 			output.Append( "\r\n" );
@@ -372,25 +370,25 @@ namespace StreamingVisualize.View
 		}
 
 		/// <summary>
-		/// Searches backwards from the event before index frame for the nearest event on layerType,
+		/// Searches backwards from the event before eventIndex for the nearest event on layerType,
 		/// so a bar that began left of the view and runs into it is still drawn. If none lies
 		/// before it, it scans forward from index 0. It returns -1 only when the device has no
 		/// event on that layer.
 		/// </summary>
-		static private int GetFirstEvent( Device device, int frame, DeviceEvent.LayerType layerType )
+		static private int GetFirstEvent( Device device, int eventIndex, DeviceEvent.LayerType layerType )
 		{
-			while( frame > 0 )
+			while( eventIndex > 0 )
 			{
-				frame--;
-				if( device.DeviceEvents[frame].Layer == layerType )
-					return frame;
+				eventIndex--;
+				if( device.DeviceEvents[eventIndex].Layer == layerType )
+					return eventIndex;
 			}
 
-			while( frame < device.DeviceEvents.Count )
+			while( eventIndex < device.DeviceEvents.Count )
 			{
-				if( device.DeviceEvents[frame].Layer == layerType )
-					return frame;
-				frame++;
+				if( device.DeviceEvents[eventIndex].Layer == layerType )
+					return eventIndex;
+				eventIndex++;
 			}
 
 			return -1;
@@ -424,7 +422,6 @@ namespace StreamingVisualize.View
 		private void RenderDevice( Graphics g, Device device, int yPos, float height, StringBuilder toolTipText )
 		{
 			float firstSecond = GetSeconds(0);
-			float lastSecond = GetSeconds(Width);
 			float mouseSecond = GetSeconds( LastMouseX );
 
 			int maxEvents = device.DeviceEvents.Count;
@@ -668,8 +665,8 @@ namespace StreamingVisualize.View
 				StringBuilder text = new StringBuilder( 2048 );
 				float firstSecond = GetSeconds(0);
 				int firstFrame = GetFrameAtTime(firstSecond);
-				float lastSecond = GetSeconds( LastMouseX );
-				int lastFrame = GetFrameAtTime(lastSecond);
+				float mouseSecond = GetSeconds( LastMouseX );
+				int mouseFrame = GetFrameAtTime(mouseSecond);
 				int lastLabelX = -1000;
 
 				if( firstFrame != -1 )
@@ -715,17 +712,17 @@ namespace StreamingVisualize.View
 					}
 				}
 
-				if( LastMouseX != NO_MOUSE && lastFrame >= 0 )
+				if( LastMouseX != NO_MOUSE && mouseFrame >= 0 )
 				{
 					// Compute time of frame, this is weird
 					float frameDurationMs = 0.0f;
 					// For the last frame there is no following frame, so the length stays 0.
-					if( Scene.FrameCount > lastFrame + 1 )
+					if( Scene.FrameCount > mouseFrame + 1 )
 					{
-						frameDurationMs = ( Scene.GetFrame( lastFrame + 1 ).Time - Scene.GetFrame( lastFrame ).Time ) * 1000;
+						frameDurationMs = ( Scene.GetFrame( mouseFrame + 1 ).Time - Scene.GetFrame( mouseFrame ).Time ) * 1000;
 					}
 
-					text.Append( string.Format( "Time: {0:F3}s, Frame {1}, Length: {2}ms\n\n", GetSeconds( LastMouseX ), lastFrame, frameDurationMs ) );
+					text.Append( string.Format( "Time: {0:F3}s, Frame {1}, Length: {2}ms\n\n", GetSeconds( LastMouseX ), mouseFrame, frameDurationMs ) );
 				}
 
 				for( int i = 0; i < Scene.maxDeviceIndex; i++ )
@@ -829,11 +826,11 @@ namespace StreamingVisualize.View
 					Controller.OnSelectStreamable(HoverStreamable, true);
 				}
 
-				float intitialSecond = GetSeconds( e.X );
-				int initialFrame = GetFrameAtTime( intitialSecond );
-				if( initialFrame != -1 )
+				float clickSecond = GetSeconds( e.X );
+				int clickFrame = GetFrameAtTime( clickSecond );
+				if( clickFrame != -1 )
 				{
-					Controller.SetToFrame( initialFrame, true );
+					Controller.SetToFrame( clickFrame, true );
 				}
 			}
 

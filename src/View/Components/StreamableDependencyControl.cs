@@ -212,13 +212,10 @@ namespace StreamingVisualize.View.Components
 
 		private void RepositionNodes()
 		{
-			int width = Width;
-			int height = Height;
-
 			// Box height tracks the font, e.g. a 13 px font gives 23 px boxes.
 			BoxHeight = Font.Height + 10;
 			
-			PositionNode(Root, 0, 0, width, height, 1);
+			PositionNode(Root, 0, 0, Width, Height, 1);
 			
 		}
 
@@ -256,12 +253,12 @@ namespace StreamingVisualize.View.Components
 			ResumeLayout();
 		}
 
-		private void progressBar1_Resize(object sender, EventArgs e)
+		private void StreamableDependencyControl_Resize(object sender, EventArgs e)
 		{
 			RepositionNodes();
 		}
 
-		private void progressBar1_Layout(object sender, LayoutEventArgs e)
+		private void StreamableDependencyControl_Layout(object sender, LayoutEventArgs e)
 		{
 
 		}

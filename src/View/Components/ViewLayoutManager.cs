@@ -220,47 +220,47 @@ namespace StreamingVisualize.View.Components
             ((Splitter)Root).Orientation = Splitter.OrientationType.HORIZONTAL;
             ((Splitter)Root).SplitFactor = 0.2f;
 
-            ViewInstance components = new ViewInstance();
-            components.ViewType = 0;
+            ViewInstance topTimeline = new ViewInstance();
+            topTimeline.ViewType = 0;
 
             Splitter vSplitter = new Splitter();
             vSplitter.Orientation = Splitter.OrientationType.VERTICAL;
             vSplitter.SplitFactor = 0.5f;
 
-            Splitter hTopSplitter = new Splitter();
-            hTopSplitter.Orientation = Splitter.OrientationType.HORIZONTAL;
-            hTopSplitter.SplitFactor = 0.5f;
-            Splitter hBottomSplitter = new Splitter();
-            hBottomSplitter.Orientation = Splitter.OrientationType.HORIZONTAL;
-            hBottomSplitter.SplitFactor = 0.5f;
+            Splitter leftSplitter = new Splitter();
+            leftSplitter.Orientation = Splitter.OrientationType.HORIZONTAL;
+            leftSplitter.SplitFactor = 0.5f;
+            Splitter rightSplitter = new Splitter();
+            rightSplitter.Orientation = Splitter.OrientationType.HORIZONTAL;
+            rightSplitter.SplitFactor = 0.5f;
 
-            Splitter vBottomSplitter = new Splitter();
-            vBottomSplitter.Orientation = Splitter.OrientationType.VERTICAL;
-            vBottomSplitter.SplitFactor = 0.5f;
+            Splitter lowerRightSplitter = new Splitter();
+            lowerRightSplitter.Orientation = Splitter.OrientationType.VERTICAL;
+            lowerRightSplitter.SplitFactor = 0.5f;
             
-            ViewInstance timeline = new ViewInstance();
-            timeline.ViewType = 1;
-            ViewInstance threadView = new ViewInstance();
-            threadView.ViewType = 2;
+            ViewInstance leftEntityView = new ViewInstance();
+            leftEntityView.ViewType = 1;
+            ViewInstance leftDependencyView = new ViewInstance();
+            leftDependencyView.ViewType = 2;
 
-            ViewInstance searchResult = new ViewInstance();
-            searchResult.ViewType = 1;
-            ViewInstance searchView = new ViewInstance();
-            searchView.ViewType = 0;
+            ViewInstance rightEntityView = new ViewInstance();
+            rightEntityView.ViewType = 1;
+            ViewInstance lowerRightTimeline = new ViewInstance();
+            lowerRightTimeline.ViewType = 0;
 
-            ViewInstance eventList = new ViewInstance();
-            eventList.ViewType = 2;
+            ViewInstance lowerRightDependencyView = new ViewInstance();
+            lowerRightDependencyView.ViewType = 2;
 
-            Root.AddChild(components);
+            Root.AddChild(topTimeline);
             Root.AddChild(vSplitter);
-            vSplitter.AddChild(hTopSplitter);
-            vSplitter.AddChild(hBottomSplitter);
-            hTopSplitter.AddChild(timeline);
-            hTopSplitter.AddChild(threadView);
-            hBottomSplitter.AddChild(searchResult);
-            hBottomSplitter.AddChild(vBottomSplitter);
-            vBottomSplitter.AddChild(searchView);
-            vBottomSplitter.AddChild(eventList);
+            vSplitter.AddChild(leftSplitter);
+            vSplitter.AddChild(rightSplitter);
+            leftSplitter.AddChild(leftEntityView);
+            leftSplitter.AddChild(leftDependencyView);
+            rightSplitter.AddChild(rightEntityView);
+            rightSplitter.AddChild(lowerRightSplitter);
+            lowerRightSplitter.AddChild(lowerRightTimeline);
+            lowerRightSplitter.AddChild(lowerRightDependencyView);
 
             // Each call writes the default tree to svlayout.xml in the user's local application
             // data folder, replacing any earlier file.
