@@ -258,8 +258,7 @@ namespace StreamingVisualize.Model
                 evt.FrameNumber = PresentFrameNumber;
                 evt.Context = context;
                 streamable.Events.Add(evt);
-                Streamable.State state = streamable.History.GetStateForWriting(this);
-                state.Flags = flags;
+                streamable.History.GetStateForWriting(this).Flags = flags;
             }
         }
 
@@ -1045,7 +1044,7 @@ namespace StreamingVisualize.Model
             Entity entity;
             if (!CurrentFrame.EntityMap.TryGetValue(entityId, out entity))
             {
-                entity = AddEntity(entityId, streamable, boxMin, boxMax, lodType, null/*mapdata*/, 0/*guid*/,
+                AddEntity(entityId, streamable, boxMin, boxMax, lodType, null/*mapdata*/, 0/*guid*/,
                     entityType, entityFlags, sphereCenter, sphereRadius, lodDistance, parentLodEntityId);
                 return;
             }
@@ -1747,8 +1746,7 @@ namespace StreamingVisualize.Model
             {
                 for (int j = 0; j < streamable.IdentityHistory.StateCount; j++)
                 {
-                    Streamable.Identity id = streamable.IdentityHistory.GetStateByIndex(j);
-                    string name = id.Name;
+                    string name = streamable.IdentityHistory.GetStateByIndex(j).Name;
                     StreamableLookup[name] = streamable;
                 }
             }
@@ -1926,8 +1924,7 @@ namespace StreamingVisualize.Model
         /// </summary>
         private int ComputeLsn(long offset, Streamable streamable)
         {
-            Int64 lsn = offset / 2048;
-            return streamable.LSN + (int)lsn;
+            return streamable.LSN + (int)(offset / 2048);
         }
 
         public void LowLevelRead(long handle, float time, int size, int streamerHandle, int queue, long offset)
