@@ -22,8 +22,8 @@ namespace StreamingVisualize.Model
 		/// This is a regular expression, not a plain substring. Regex metacharacters are
 		/// interpreted.
 		/// </summary>
-		public string	ResourceNameSubstring;
-		public string	ResourceNameExcludeSubstring;
+		public string	ResourceNamePattern;
+		public string	ResourceNameExcludePattern;
 		private Regex   InclusionRegex;
 		private Regex   ExclusionRegex;
 		public Module Module
@@ -73,14 +73,14 @@ namespace StreamingVisualize.Model
 		public void Update()
 		{
 			// inclusion regex
-			if (ResourceNameSubstring!=null && ResourceNameSubstring.Length>0) 
-				InclusionRegex	=	new Regex(ResourceNameSubstring, RegexOptions.IgnoreCase | RegexOptions.Compiled);
+			if (ResourceNamePattern!=null && ResourceNamePattern.Length>0) 
+				InclusionRegex	=	new Regex(ResourceNamePattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 			else
 				InclusionRegex	=	null;
 
 			// exclusion regex
-			if (ResourceNameExcludeSubstring!=null && ResourceNameExcludeSubstring.Length>0)
-				ExclusionRegex	=	new Regex(ResourceNameExcludeSubstring, RegexOptions.IgnoreCase | RegexOptions.Compiled);
+			if (ResourceNameExcludePattern!=null && ResourceNameExcludePattern.Length>0)
+				ExclusionRegex	=	new Regex(ResourceNameExcludePattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 			else
 				ExclusionRegex	=	null; 
 		}
@@ -91,7 +91,7 @@ namespace StreamingVisualize.Model
 		/// </summary>
 		public bool IsActive() 
 		{ 
-			return Module != null || ResourceNameSubstring != null || ResourceNameExcludeSubstring != null; 
+			return Module != null || ResourceNamePattern != null || ResourceNameExcludePattern != null; 
 		}
     }
 
@@ -134,7 +134,7 @@ namespace StreamingVisualize.Model
 
 					for (int i = 0; i < numEntries; ++i)
 					{
-						Entities.Add(reader.ReadEntityDef());
+						Entities.Add(reader.ReadEntityRef());
 					}
 				}
 			}
@@ -257,11 +257,11 @@ namespace StreamingVisualize.Model
 
 			for (int i = 0; i < numFlags; ++i)
 			{
-				int	flagHash = reader.ReadInt();
+				int	flagValue = reader.ReadInt();
 
 				// Dictionary.Add throws if a file repeats a key, and also if this instance already
 				// holds that key.
-				Flags.Add(flagHash, reader.ReadString());
+				Flags.Add(flagValue, reader.ReadString());
 			}
         }
 

@@ -169,7 +169,7 @@ namespace StreamingVisualize.Model
             for (int i = 0; i < count; i++)
             {
                 NeededList.Entry entry = new NeededList.Entry();
-                entry.entity = reader.ReadEntityDef();
+                entry.entity = reader.ReadEntityRef();
                 entry.score = reader.ReadFloat();
                 entry.flags = reader.ReadByte();
                 NeededList.List.Add(entry);

@@ -105,15 +105,15 @@ namespace StreamingVisualize.Model {
         {
             bool purgeNeeded = false;
             DeviceStreamingState state = StreamingState.PresentState;
-            foreach (DeviceStreamingState.StreamableEntry streamable in state.Queued) {
-                if (streamable.Finished) {
+            foreach (DeviceStreamingState.StreamableEntry entry in state.Queued) {
+                if (entry.Finished) {
                     purgeNeeded = true;
                     break;
                 }
             }
             if (!purgeNeeded) {
-                foreach (DeviceStreamingState.StreamableEntry streamable in state.Streaming) {
-                    if (streamable.Finished) {
+                foreach (DeviceStreamingState.StreamableEntry entry in state.Streaming) {
+                    if (entry.Finished) {
                         purgeNeeded = true;
                         break;
                     }

@@ -138,10 +138,10 @@ namespace StreamingVisualize.Model {
         /// </summary>
         public void ReadList<T>(IList<T> value) where T : IVersionedSerializable, new()
         {
-            int num = ReadInt();
-            VerifyCount(num);
+            int count = ReadInt();
+            VerifyCount(count);
             value.Clear();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
                 T item = new T();
                 item.Deserialize(this, Version);
@@ -265,7 +265,7 @@ namespace StreamingVisualize.Model {
             return scene.GetOrCreateStreamableByIndex(index);
         }
 
-        public Entity ReadEntityDef()
+        public Entity ReadEntityRef()
         {
             int index = ReadInt();
             // Both -1 and 0 count as no entity, so an entity with id 0 cannot be referenced.

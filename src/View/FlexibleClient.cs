@@ -114,8 +114,8 @@ namespace StreamingVisualize.View
         /// </summary>
         public void ApplyFilter()
         {
-            Scene.Filter.ResourceNameSubstring = IncludeBox.Text.Length > 0 ? IncludeBox.Text : null;
-            Scene.Filter.ResourceNameExcludeSubstring = ExcludeBox.Text.Length > 0 ? ExcludeBox.Text : null;
+            Scene.Filter.ResourceNamePattern = IncludeBox.Text.Length > 0 ? IncludeBox.Text : null;
+            Scene.Filter.ResourceNameExcludePattern = ExcludeBox.Text.Length > 0 ? ExcludeBox.Text : null;
             Scene.Filter.Module = ModuleBox.SelectedItem as Module;
             Scene.Filter.Update();
             Controller.OnFilterChanged();

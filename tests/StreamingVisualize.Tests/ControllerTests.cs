@@ -23,7 +23,7 @@ namespace StreamingVisualize.Tests
         public void NameFilterMarksOtherStreamablesFiltered()
         {
             Record();
-            Scene.Filter.ResourceNameSubstring = "^rock";
+            Scene.Filter.ResourceNamePattern = "^rock";
             Scene.Filter.Update();
             Controller.OnFilterChanged();
 
