@@ -208,12 +208,12 @@ namespace StreamingVisualize.View.Components
             public bool IsSet(int key)
             {
                 // A key that was never set counts as enabled.
-                bool outBool = true; // Default is true so old code doesn't break.
-                if (!Value.TryGetValue(key, out outBool))
+                bool isSet = true; // Default is true so old code doesn't break.
+                if (!Value.TryGetValue(key, out isSet))
                 {
-                    outBool = true;
+                    isSet = true;
                 }
-                return outBool;
+                return isSet;
             }
         }
 
@@ -249,9 +249,9 @@ namespace StreamingVisualize.View.Components
             // Menu order follows the enumeration order of dictionary.Keys.
             foreach (int key in dictionary.Keys)
             {
-                var word = dictionary[key];
+                var value = dictionary[key];
 
-                MenuItem subItem = new MenuItem(word.ToString());
+                MenuItem subItem = new MenuItem(value.ToString());
                 if (toggleDictionary.Value.ContainsKey(key))
                 {
                     subItem.Checked = toggleDictionary.Value[key];
@@ -276,8 +276,7 @@ namespace StreamingVisualize.View.Components
                 subMenus[i++] = subItem;
             }
 
-            MenuItem menu = new MenuItem(text, subMenus);
-            return menu;
+            return new MenuItem(text, subMenus);
         }
 
         // Creates a context menu submenu item that calls ActionFunc on click. 
