@@ -569,8 +569,8 @@ namespace StreamingVisualize.Model
             device.DeviceEvents.Add(deventry);
             device.OpenRequests[handle] = streamable;
             DeviceStreamingState state = device.StreamingState.GetStateForWriting(this);
-            // The PRIORITY_LOAD bit of the request flags is passed through to the device state; the same bit is
-            // read again when an orphaned PROCESS is applied.
+            // The PRIORITY_LOAD bit of the request flags is passed through to the device state; the
+            // same bit is read again when an orphaned PROCESS is applied.
             state.AddQueued(streamable, (flags & Request.PRIORITY_LOAD) != 0, PresentFrameNumber, time);
 
             // The issue time is attached to the event GetLastRequest returns. Orphans are then
